@@ -1,0 +1,70 @@
+using System.Diagnostics;
+using System.ComponentModel;
+using System.Windows;
+using System.Threading;
+
+
+namespace SolVe_Desktop
+{
+    public class MonitorProcess : INotifyPropertyChanged
+    {
+        private readonly string _name; // Name of process
+        private bool _currentState;
+        private bool _newState;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public MonitorProcess()
+        {
+
+        }
+
+        public MonitorProcess(string value)
+        {
+            _name = value;
+        }
+
+        /// <summary>
+        /// Never returns. It polls every second and blocks the calling thread for good, so it must
+        /// run off the UI thread.
+        /// </summary>
+        public string MonitorProcessTask()
+        {
+
+            _currentState = (Process.GetProcessesByName(_name).Length > 0);
+            OnPropertyChanged("CurrentState");
+            do
+            {
+
+            Thread.Sleep(1000);
+
+            _newState = (Process.GetProcessesByName(_name).Length > 0);
+
+                // The event is raised before _currentState is updated, so a handler that reads
+                // CurrentState during the event still sees the old value.
+                if (_newState != _currentState)
+                {
+                    OnPropertyChanged("CurrentState");
+                    _currentState = _newState;
+                }
+
+            } while (true);
+        }
+       
+        public bool CurrentState
+        {
+            get { return _currentState; }
+        }
+
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null)
+            {
+                handler(this, new PropertyChangedEventArgs(name));
+            }
+        }
+
+    }
+}
