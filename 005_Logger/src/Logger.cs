@@ -25,7 +25,7 @@ namespace Logger
             file = new FileInfo(filename);
             if (file.Exists == false)
             {
-                file.CreateText();
+                file.CreateText().Close();
             }
         }
         public Logger(string Filename, Boolean Active)
@@ -37,7 +37,7 @@ namespace Logger
             // logger leaves the disk untouched.
             if ((file.Exists == false) & Active)
             {
-                file.CreateText();
+                file.CreateText().Close();
             }
         }
         public void ExceptionWrite(Exception ex)
@@ -63,6 +63,8 @@ namespace Logger
         }
         public void Write(string text)
         {
+            if (active == false) { return; }
+            File.AppendAllText(filename, text + Environment.NewLine);
         }
 
 
