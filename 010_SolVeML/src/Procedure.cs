@@ -16,16 +16,11 @@ using Aspose.Words.Fields;
 using Ionic.Zip;
 using Aspose.Words.Drawing;
 using System.Drawing;
-using htmlToXaml;
 using System.Xml;
-using SolVeMLvalidator;
 using Aspose.Pdf;
-using Aspose.Words.Lists;
-using SecurePersistanceSolveML;
 using Markdig.Wpf;
 using Point = System.Drawing.Point;
 using Markdig;
-using Aspose.Pdf.Text;
 using Ionic.Zlib;
 using System.Xml.Linq;
 

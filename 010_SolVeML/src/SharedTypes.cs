@@ -5,7 +5,7 @@ namespace SolVeML
         #region ENUMS
 
         /// <summary>
-        /// Members get implicit values 0 to 4; reordering or inserting renumbers them.
+        /// Members get implicit values 0 to 5; reordering or inserting renumbers them.
         /// </summary>
         public enum ActiveRuleType
         {
@@ -13,7 +13,8 @@ namespace SolVeML
             SolVeEngineTest,
             SolVeEngineTestB,
             SolVeEngineTraining,
-            SolVeEngineProd
+            SolVeEngineProd,
+            External
         }
 
 

@@ -476,9 +476,9 @@ namespace SolVeML
                             else if (child.Name.StartsWith("<xmlprepopulateboolean"))
                             {
                                 _radioBeingParsed.PopulateFromHere = new XmlPrepopulateBoolean(
-                                    Sourceid: GetNodeAttribute("sourceid", child),
-                                    Xpath: GetNodeAttribute("xpath", child),
-                                    Action: GetNodeAttribute("action", child)
+                                    sourceId: GetNodeAttribute("sourceid", child),
+                                    xpath: GetNodeAttribute("xpath", child),
+                                    action: GetNodeAttribute("action", child)
                                 );
                             }
                         }
@@ -560,9 +560,9 @@ namespace SolVeML
                             else if (child.Name.StartsWith("<xmlprepopulateboolean"))
                             {
                                 _checkboxBeingParsed.PopulateFromHere = new XmlPrepopulateBoolean(
-                                    Sourceid: GetNodeAttribute("sourceid", child),
-                                    Xpath: GetNodeAttribute("xpath", child),
-                                    Action: GetNodeAttribute("action", child)
+                                    sourceId: GetNodeAttribute("sourceid", child),
+                                    xpath: GetNodeAttribute("xpath", child),
+                                    action: GetNodeAttribute("action", child)
                                 );
                             }
                         }
@@ -907,8 +907,8 @@ namespace SolVeML
                                 if (child.Name.StartsWith("<xmlprepopulatestring"))
                                 {
                                     _question.PopulateFromHere = new XmlPrepopulateString(
-                                        Sourceid: GetNodeAttribute("sourceid", child),
-                                        Xpath: GetNodeAttribute("xpath", child)
+                                        sourceId: GetNodeAttribute("sourceid", child),
+                                        xpath: GetNodeAttribute("xpath", child)
                                     );
                                 }
                             }
