@@ -123,6 +123,11 @@ namespace SolVeML
 		public object UniversalHeaderFooterDisclaimer = "pg_IsConfidential";
 		public object Upperheading = "1";
 		public object Lowerheading = "3";
+		public bool IsPDF;
+		public bool IsDoc;
+		public bool IsHTML;
+		public int PDFPages;
+		public int BuildProcedureProgress;
 
 		/// <summary>
 		/// This is copied from the static flag when the instance is created, so later changes to
@@ -1429,6 +1434,228 @@ namespace SolVeML
 		#endregion
 
 		#region Generation...
+		/// <summary>
+		/// Builds the procedure document from what PrepareForGeneration computed and saves it to
+		/// output, as .docx or .pdf by its extension. Runs on a worker thread: failures are logged.
+		/// </summary>
+		public void Generate(FileInfo output, bool externalBasicUniv)
+		{
+			IsDoc = WordOutput;
+			IsPDF = !WordOutput;
+			IsHTML = CalculatedFinalDocList.Exists(d => d.HTMLZip != null);
+			BuildProcedureProgress = 0;
+			PDFPages = 0;
+			try
+			{
+				Log.Write("Generating " + output.FullName);
+				Aspose.Words.Document WordDoc = new Aspose.Words.Document((IsSample ? SampleUniversalHeader : UniversalHeader).FullName);
+				DocumentBuilder builder = new DocumentBuilder(WordDoc);
+				if (builder.MoveToBookmark(UniversalHeaderProductNameInsertPoint.ToString()))
+				{
+					builder.Write(ProductName);
+				}
+				builder.MoveToDocumentEnd();
+
+				if (SolVeTitleModule != null && SolVeTitleModule.Exists)
+				{
+					builder.InsertDocument(new Aspose.Words.Document(SolVeTitleModule.FullName), ImportFormatMode.UseDestinationStyles);
+				}
+				FileInfo basicModule = SolVeBasicModule != null && SolVeBasicModule.Exists ? SolVeBasicModule : externalBasicUniv ? ExtUniversalBasic : IntUniversalBasic;
+				builder.InsertDocument(new Aspose.Words.Document(basicModule.FullName), ImportFormatMode.UseDestinationStyles);
+
+				if (!Notoc)
+				{
+					builder.InsertTableOfContents("\\o \"" + Upperheading + "-" + Lowerheading + "\" \\h \\z \\u");
+				}
+
+				List<Document> pdfModules = CalculatedFinalDocList.FindAll(d => d.HTMLZip == null && d.file.Extension.ToLower() == ".pdf");
+				PDFcount = pdfModules.Count;
+				if (PDFcount > 0)
+				{
+					PDFSeq = pdfModules[0].seq;
+				}
+				List<PDFtoInsert> pdfsToInsert = new List<PDFtoInsert>();
+				foreach (Document doc in CalculatedFinalDocList)
+				{
+					try
+					{
+						if (doc.HTMLZip != null)
+						{
+							InsertHTMLZip(builder, doc);
+						}
+						else if (pdfModules.Contains(doc))
+						{
+							WhatPDFPage = WordDoc.PageCount;
+							pdfsToInsert.Add(new PDFtoInsert { PDFfilename = doc.file.FullName, PageNumberToInsertAt = WhatPDFPage });
+							Log.Write("PDF module " + doc.file.Name + " goes after page " + WhatPDFPage);
+						}
+						else
+						{
+							Aspose.Words.Document doctoadd = new Aspose.Words.Document(doc.file.FullName);
+							if (DeveloperMode)
+							{
+								insertdocname(builder, doc.file.Name, null);
+							}
+							if (doc.DisableLinks)
+							{
+								DisableLinkFont(builder, doctoadd);
+							}
+							ModuleInsertIfPDF(builder, doc, doctoadd);
+							Log.Write("Inserted module " + doc.file.Name);
+						}
+					}
+					catch (Exception ex)
+					{
+						Log.Write("Failed inserting module " + doc.file.Name + " due to error:" + ex.Message);
+					}
+					BuildProcedureProgress++;
+					PDFPages = WordDoc.PageCount;
+				}
+
+				foreach (bookmark bm in CalculatedFinalBookmarkList)
+				{
+					ApplyBookmark(WordDoc, builder, bm);
+				}
+
+				if (UpdateFields)
+				{
+					WordDoc.UpdateFields();
+				}
+				WordDoc.Save(output.FullName);
+				if (output.Extension.ToLower() == ".pdf")
+				{
+					InsertPDFModules(output, pdfsToInsert);
+				}
+				else if (pdfsToInsert.Count > 0)
+				{
+					Log.Write(pdfsToInsert.Count + " PDF modules cannot go into a Word document and were left out.");
+				}
+				Log.Write("Saved " + output.FullName);
+			}
+			catch (Exception ex)
+			{
+				Log.Write("Generation failed.");
+				Log.ExceptionWrite(ex);
+			}
+		}
+
+		/// <summary>
+		/// Extracts the document's HTML zip into a temporary folder and inserts its page named by
+		/// the document, or, when the zip has no such page, all its pages in name order.
+		/// </summary>
+		private void InsertHTMLZip(DocumentBuilder builder, Document doc)
+		{
+			DirectoryInfo tempFolder;
+			using (ZipFile zip = ZipFile.Read(doc.HTMLZip.FullName))
+			{
+				tempFolder = new DirectoryInfo(Path.Combine(Path.GetTempPath(), "SolVeML", Path.GetFileNameWithoutExtension(doc.HTMLZip.Name) + cleanup(zip)));
+				zip.ExtractAll(tempFolder.FullName, ExtractExistingFileAction.OverwriteSilently);
+			}
+			FileInfo toc = tempFolder.GetFiles("toc.xml", SearchOption.AllDirectories).FirstOrDefault();
+			if (toc != null)
+			{
+				Flatten(toc.DirectoryName, toc.Name);
+			}
+			List<FileInfo> pages = tempFolder.GetFiles("*.htm*", SearchOption.AllDirectories).OrderBy(f => f.Name).ToList();
+			if (pages.Exists(f => f.Name == doc.file.Name))
+			{
+				pages = pages.FindAll(f => f.Name == doc.file.Name);
+			}
+			foreach (FileInfo page in pages)
+			{
+				string dickey = doc.HTMLZip.Name + "/" + page.Name;
+				if (!htmldocsdic.ContainsKey(dickey))
+				{
+					htmldocsdic.Add(dickey, new Aspose.Words.Document(page.FullName));
+				}
+				if (DeveloperMode)
+				{
+					insertdocname(builder, page.Name, doc.HTMLZip.Name);
+				}
+				if (doc.DisableLinks)
+				{
+					DisableLinkFont(builder, htmldocsdic[dickey]);
+				}
+				ModuleInsertIfPDF(builder, doc, htmldocsdic[dickey]);
+				Log.Write("Inserted " + page.Name + " from " + doc.HTMLZip.Name);
+			}
+			DeleteTempFolder(tempFolder);
+		}
+
+		/// <summary>
+		/// adddoc inserts docToInsert at the bookmark, addtext writes textToInsert there, hidetext
+		/// removes the bookmark's text, hidewithoutdeleting writes it back hidden and show writes
+		/// it back visible.
+		/// </summary>
+		private void ApplyBookmark(Aspose.Words.Document WordDoc, DocumentBuilder builder, bookmark bm)
+		{
+			Aspose.Words.Bookmark target = WordDoc.Range.Bookmarks[bm.bookmarkName];
+			if (target == null)
+			{
+				Log.Write("Bookmark " + bm.bookmarkName + " is not in the document.");
+				return;
+			}
+			try
+			{
+				switch (bm.role)
+				{
+					case "adddoc":
+						builder.MoveToBookmark(bm.bookmarkName);
+						builder.InsertDocument(new Aspose.Words.Document(bm.docToInsert.FullName), ImportFormatMode.UseDestinationStyles);
+						break;
+					case "addtext":
+						builder.MoveToBookmark(bm.bookmarkName);
+						builder.Write(bm.textToInsert);
+						break;
+					case "hidetext":
+						target.Text = "";
+						break;
+					case "hidewithoutdeleting":
+					case "show":
+						string text = target.Text;
+						target.Text = "";
+						builder.MoveToBookmark(bm.bookmarkName, true, true);
+						builder.Font.Hidden = bm.role == "hidewithoutdeleting";
+						builder.Write(text);
+						builder.Font.Hidden = false;
+						break;
+				}
+			}
+			catch (Exception ex)
+			{
+				Log.Write("Failed applying bookmark " + bm.bookmarkName + " due to error:" + ex.Message);
+			}
+		}
+
+		/// <summary>
+		/// Puts the pages of each PDF module into the saved PDF after the page it stood at.
+		/// </summary>
+		private void InsertPDFModules(FileInfo output, List<PDFtoInsert> pdfsToInsert)
+		{
+			if (pdfsToInsert.Count == 0)
+			{
+				return;
+			}
+			using (PdfSharp.Pdf.PdfDocument procedure = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(File.ReadAllBytes(output.FullName)), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify))
+			{
+				int inserted = 0;
+				foreach (PDFtoInsert pdf in pdfsToInsert)
+				{
+					using (PdfSharp.Pdf.PdfDocument module = PdfSharp.Pdf.IO.PdfReader.Open(pdf.PDFfilename, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+					{
+						int at = Math.Min(pdf.PageNumberToInsertAt + inserted, procedure.PageCount);
+						foreach (PdfSharp.Pdf.PdfPage page in module.Pages)
+						{
+							procedure.Pages.Insert(at++, page);
+							inserted++;
+						}
+					}
+				}
+				procedure.Save(output.FullName);
+				PDFPages = procedure.PageCount;
+			}
+		}
+
 		#region Miscellaneous
 
 		private static void insertdocname(Aspose.Words.DocumentBuilder builder, string dickey, string zip)
