@@ -369,7 +369,7 @@ namespace SLVMessage
                 return customMessageBox.Result;
             });
         }
-        public static SolVeMessageBoxResult Show(string url, string messageText, SolVeMessageBoxImage admonition = SolVeMessageBoxImage.Caution, SolVeMessageBoxButton button = SolVeMessageBoxButton.Acknowledge)
+        public static SolVeMessageBoxResult Show(string url, string messageText, SolVeMessageBoxImage admonition, SolVeMessageBoxButton button = SolVeMessageBoxButton.Acknowledge)
         {
             return System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
@@ -475,6 +475,7 @@ namespace SLVMessage
         Warning,
         None,
         Stop,
+        Question,
         Error = Warning,
         Exclamation = Caution,
     }

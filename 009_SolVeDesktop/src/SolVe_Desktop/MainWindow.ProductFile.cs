@@ -19,7 +19,6 @@ using Microsoft.Web.WebView2.Wpf;
 using releaseNotes.ClassLibrary;
 using SLVMessage;
 using SolVe_Desktop___External_Authorization;
-using SolVe_Desktop.Properties;
 using ValvaRen;
 using Console = System.Console;
 

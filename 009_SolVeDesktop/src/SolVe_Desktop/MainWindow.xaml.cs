@@ -937,6 +937,19 @@ namespace SolVe_Desktop
         public static MtObservableCollection<bool> GUIRefreshRequest { get; set; }
 
         /// <summary>
+        /// Creates the activity logs and the refresh requests, and shows the activity log in the
+        /// status list.
+        /// </summary>
+        private void SetupGUIScrollingLog()
+        {
+            ActivityList = new MtObservableCollection<string>();
+            ActivityDetailedList = new MtObservableCollection<string>();
+            GUIRefreshRequest = new MtObservableCollection<bool>();
+            GUIRefreshRequest.CollectionChanged += GUIRefreshRequest_CollectionChanged;
+            StatusListView.ItemsSource = ActivityList;
+        }
+
+        /// <summary>
         /// Every call adds one more item to GUIRefreshRequest. Its CollectionChanged handler
         /// performs the navigation.
         /// </summary>
@@ -2835,8 +2848,8 @@ namespace SolVe_Desktop
         {
             var shortcutLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "SolVe Desktop.lnk");
             var programLocation = $@"{Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)}\Programs\Torritix Technologies\SolVe Desktop\SolVe-Desktop.exe";
-            var wsh = new IWshRuntimeLibrary.WshShell();
-            IWshRuntimeLibrary.IWshShortcut shortcut = wsh.CreateShortcut(shortcutLocation) as IWshRuntimeLibrary.IWshShortcut;
+            dynamic wsh = Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("{72C24DD5-D70A-438B-8A42-98424B88AFB8}")));
+            var shortcut = wsh.CreateShortcut(shortcutLocation);
             shortcut.Description = "Shortcut to SolVe Desktop";
             shortcut.TargetPath = programLocation;
             shortcut.Save();

@@ -4,7 +4,6 @@ using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using SLVMessage;
-using SolVe_Desktop.Properties;
 using ValvaRen;
 
 namespace SolVe_Desktop
