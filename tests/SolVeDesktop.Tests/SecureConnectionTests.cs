@@ -20,7 +20,7 @@ namespace SolVeDesktop.Tests
     {
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _base;
-        private readonly byte[] _blob = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+        private readonly byte[] _blob = Enumerable.Range(0, 1536 * 1024).Select(i => (byte)(i % 251)).ToArray();
         private byte[] _received;
         private string _token;
 
@@ -59,7 +59,7 @@ namespace SolVeDesktop.Tests
                 }
                 else
                 {
-                    response.StatusCode = 404;
+                    response.StatusCode = request.Url.AbsolutePath == "/busy" ? 503 : 404;
                 }
                 response.Close();
             }
@@ -88,7 +88,7 @@ namespace SolVeDesktop.Tests
         }
 
         [Fact]
-        public async Task MissingFileIsNeitherSuccessNorRetryableAndItsStatusIsReported()
+        public async Task ClientErrorsAreNotRetryableButServerErrorsAre()
         {
             var connection = new SecureConnection(null);
             var target = new FileInfo(Path.GetTempFileName());
@@ -99,6 +99,10 @@ namespace SolVeDesktop.Tests
             Assert.False(result.Retryable);
             Assert.Equal(HttpStatusCode.NotFound, await connection.GetConnectionStatus(new Uri(_base + "missing")));
             Assert.False(connection.GetConnectionStatus());
+
+            var busy = await connection.DownloadToFileAsync(_base + "busy", target, CancellationToken.None, true, 100);
+            Assert.False(busy.Success);
+            Assert.True(busy.Retryable);
             target.Delete();
         }
 
