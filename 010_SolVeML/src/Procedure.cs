@@ -1491,17 +1491,7 @@ namespace SolVeML
 						}
 						else
 						{
-							Aspose.Words.Document doctoadd = new Aspose.Words.Document(doc.file.FullName);
-							if (DeveloperMode)
-							{
-								insertdocname(builder, doc.file.Name, null);
-							}
-							if (doc.DisableLinks)
-							{
-								DisableLinkFont(builder, doctoadd);
-							}
-							ModuleInsertIfPDF(builder, doc, doctoadd);
-							Log.Write("Inserted module " + doc.file.Name);
+							InsertModule(builder, doc, new Aspose.Words.Document(doc.file.FullName), doc.file.Name, null);
 						}
 					}
 					catch (Exception ex)
@@ -1568,18 +1558,27 @@ namespace SolVeML
 				{
 					htmldocsdic.Add(dickey, new Aspose.Words.Document(page.FullName));
 				}
-				if (DeveloperMode)
-				{
-					insertdocname(builder, page.Name, doc.HTMLZip.Name);
-				}
-				if (doc.DisableLinks)
-				{
-					DisableLinkFont(builder, htmldocsdic[dickey]);
-				}
-				ModuleInsertIfPDF(builder, doc, htmldocsdic[dickey]);
-				Log.Write("Inserted " + page.Name + " from " + doc.HTMLZip.Name);
+				InsertModule(builder, doc, htmldocsdic[dickey], page.Name, doc.HTMLZip.Name);
 			}
 			DeleteTempFolder(tempFolder);
+		}
+
+		/// <summary>
+		/// Labels the module in developer mode, unlinks its local links when the document asks for
+		/// it, and inserts it through ModuleInsertIfPDF.
+		/// </summary>
+		private void InsertModule(DocumentBuilder builder, Document doc, Aspose.Words.Document doctoadd, string name, string zip)
+		{
+			if (DeveloperMode)
+			{
+				insertdocname(builder, name, zip);
+			}
+			if (doc.DisableLinks)
+			{
+				DisableLinkFont(builder, doctoadd);
+			}
+			ModuleInsertIfPDF(builder, doc, doctoadd);
+			Log.Write("Inserted module " + name + (zip == null ? "" : " from " + zip));
 		}
 
 		/// <summary>
