@@ -14,7 +14,7 @@ using FeedbackPacketTypes;
 namespace ValvaRen
 {
     /// <summary>
-    /// The program's HTTP connection to the SolVe servers, through the configured proxy (or none).
+    /// The program's HTTP connection to the SolVe servers, through the configured proxy (or, with none configured, the system's).
     /// Once SetSolVeToken has been called, every request carries the token in the SolVeToken header.
     /// </summary>
     public class SecureConnection
@@ -33,7 +33,7 @@ namespace ValvaRen
 
         public SecureConnection(IWebProxy proxy)
         {
-            _client = new HttpClient(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null });
+            _client = new HttpClient(new HttpClientHandler { Proxy = proxy });
         }
 
         public void SetSolVeToken(Guid token)
@@ -45,8 +45,9 @@ namespace ValvaRen
 
         /// <summary>
         /// Not chunked: one GET, copied to target through a buffer of size bytes.
-        /// Chunked: the size bytes of the remote file in HTTP Range requests; each chunk is timed
-        /// and the next one sized so that it takes about TargetChunkSeconds.
+        /// Chunked: the remote file in HTTP Range requests, size being only a first guess of its length
+        /// (the first 206 answer's Content-Range gives the real one); each chunk is timed and the next
+        /// one sized so that it takes about TargetChunkSeconds. A 200 answer is the whole file.
         /// </summary>
         public async Task<DownloadResult> DownloadToFileAsync(string url, FileInfo target, CancellationToken ct, bool chunked, long size)
         {
@@ -68,24 +69,32 @@ namespace ValvaRen
                         }
                     }
 
+                    long length = size;
                     long chunkSize = FirstChunkSize;
-                    while (output.Length < size)
+                    while (output.Length < length)
                     {
                         var request = new HttpRequestMessage(HttpMethod.Get, url);
-                        request.Headers.Range = new RangeHeaderValue(output.Length, Math.Min(size, output.Length + chunkSize) - 1);
+                        request.Headers.Range = new RangeHeaderValue(output.Length, Math.Min(length, output.Length + chunkSize) - 1);
                         var watch = Stopwatch.StartNew();
                         using (var response = await _client.SendAsync(request, ct))
                         {
                             if (!response.IsSuccessStatusCode) { return Failed(response.StatusCode); }
                             var bytes = await response.Content.ReadAsByteArrayAsync();
-                            if (response.StatusCode != HttpStatusCode.PartialContent) { output.SetLength(0); }
+                            if (response.StatusCode != HttpStatusCode.PartialContent)
+                            {
+                                // The server ignored the range: the body is the whole file.
+                                output.SetLength(0);
+                                await output.WriteAsync(bytes, 0, bytes.Length, ct);
+                                return new DownloadResult { Success = true, Retryable = true };
+                            }
+                            length = response.Content.Headers.ContentRange?.Length ?? length;
                             await output.WriteAsync(bytes, 0, bytes.Length, ct);
                             if (bytes.Length == 0) { break; }
                             var chunk = new ChunkDownloadResult(watch.Elapsed.TotalSeconds, bytes.Length);
                             chunkSize = Math.Max(64 * 1024, (long)(chunk.Chunksize / Math.Max(chunk.Timetaken, 0.001) * TargetChunkSeconds));
                         }
                     }
-                    return new DownloadResult { Success = output.Length == size, Retryable = true };
+                    return new DownloadResult { Success = output.Length == length, Retryable = true };
                 }
             }
             catch (Exception) when (ct.IsCancellationRequested)

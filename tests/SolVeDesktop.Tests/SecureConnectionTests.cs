@@ -23,6 +23,7 @@ namespace SolVeDesktop.Tests
         private readonly byte[] _blob = Enumerable.Range(0, 1536 * 1024).Select(i => (byte)(i % 251)).ToArray();
         private byte[] _received;
         private string _token;
+        private int _wholeRequests;
 
         public SecureConnectionTests()
         {
@@ -48,8 +49,15 @@ namespace SolVeDesktop.Tests
                 if (request.Url.AbsolutePath == "/blob")
                 {
                     var range = request.Headers["Range"].Substring("bytes=".Length).Split('-').Select(int.Parse).ToArray();
+                    int end = Math.Min(range[1], _blob.Length - 1);
                     response.StatusCode = 206;
-                    response.OutputStream.Write(_blob, range[0], range[1] - range[0] + 1);
+                    response.AddHeader("Content-Range", "bytes " + range[0] + "-" + end + "/" + _blob.Length);
+                    response.OutputStream.Write(_blob, range[0], end - range[0] + 1);
+                }
+                else if (request.Url.AbsolutePath == "/whole")
+                {
+                    _wholeRequests++;
+                    response.OutputStream.Write(_blob, 0, _blob.Length);
                 }
                 else if (request.Url.AbsolutePath == "/feedback")
                 {
@@ -78,12 +86,27 @@ namespace SolVeDesktop.Tests
             connection.SetSolVeToken(token);
             var target = new FileInfo(Path.GetTempFileName());
 
-            var result = await connection.DownloadToFileAsync(_base + "blob", target, CancellationToken.None, true, _blob.Length);
+            // The program passes the native length, which differs from the served (gzip) blob's.
+            var result = await connection.DownloadToFileAsync(_base + "blob", target, CancellationToken.None, true, _blob.Length / 3);
 
             Assert.True(result.Success);
             Assert.Equal(_blob, File.ReadAllBytes(target.FullName));
             Assert.Equal(token.ToString(), _token);
             Assert.True(connection.GetConnectionStatus());
+            target.Delete();
+        }
+
+        [Fact]
+        public async Task ChunkedDownloadFromAServerThatIgnoresRangeTakesOneRequest()
+        {
+            var connection = new SecureConnection(null);
+            var target = new FileInfo(Path.GetTempFileName());
+
+            var result = await connection.DownloadToFileAsync(_base + "whole", target, CancellationToken.None, true, 2 * _blob.Length);
+
+            Assert.True(result.Success);
+            Assert.Equal(_blob, File.ReadAllBytes(target.FullName));
+            Assert.Equal(1, _wholeRequests);
             target.Delete();
         }
 

@@ -781,7 +781,7 @@ namespace SolVe_Desktop
                 SolVeMessageBox.Show("Unable to establish secure connection to server." + Environment.NewLine + Environment.NewLine + "Confirm network connectivity, and then select \"Authorize and download list of available generators\" from the SolVe menu and retry product download.",
                     "Torritix Technologies SolVe Desktop", SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Error);
                 AvailableProductListBox.IsEnabled = true;
-                return;
+                AvailableProductListBox.UnselectAll();
 
             } else if (await DownloadNewContent(selectedProduct.Title))
             {
