@@ -198,8 +198,9 @@ namespace SolVeML
 
             if (nav != null)
             {
-                // Genhasupdate is cleared before going back.
+                // Genhasupdate is cleared, and the page left drops its choices, before going back.
                 Genhasupdate = false;
+                ClearSelections();
                 nav.GoBack();
             }
         }

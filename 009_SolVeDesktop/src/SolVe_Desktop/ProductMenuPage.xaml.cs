@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Navigation;
+using SLVMessage;
 using SolVe_Product_Package;
 using SolVeML;
 
@@ -80,16 +81,44 @@ namespace SolVe_Desktop
                 contentKey = MainWindow.ActiveKeyChain.ContentSpecificKeys.LastOrDefault(k => k.ContentType == contentType)?.Key;
             }
 
-            var procedure = new Procedure(
-                new FileInfo(Path.Combine(package.logicFolder.FullName, item.SolVeMLName)), item.Name,
-                package.moduleFolder, package.logicFolder, package.packageFolder,
-                new Logger.Logger(MainWindow.LogFile.FullName, true), true,
-                package.HeaderTemplate, package.BasicDoc, package.version,
-                MainWindow.ActivePartition, contentKey, package.releaseDate, package._activePartition,
-                MainWindow.ActiveRules, MainWindow.ActiveKeyChain != null && MainWindow.ActiveKeyChain.OfferEngineIntegration,
-                MainWindow.DeveloperMode, MainWindow.SupermanMode, MainWindow.OfflineMode);
+            // A missing SolVeML file, or one the content key cannot decrypt, leaves the user on the menu.
+            Procedure procedure;
+            try
+            {
+                procedure = new Procedure(
+                    new FileInfo(Path.Combine(package.logicFolder.FullName, item.SolVeMLName)), item.Name,
+                    package.moduleFolder, package.logicFolder, package.packageFolder,
+                    new Logger.Logger(MainWindow.LogFile.FullName, true), true,
+                    package.HeaderTemplate, package.BasicDoc, package.version,
+                    MainWindow.ActivePartition, contentKey, package.releaseDate, package._activePartition,
+                    MainWindow.ActiveRules, MainWindow.ActiveKeyChain != null && MainWindow.ActiveKeyChain.OfferEngineIntegration,
+                    MainWindow.DeveloperMode, MainWindow.SupermanMode, MainWindow.OfflineMode);
+            }
+            catch (Exception ex)
+            {
+                MainWindow.LogActivity("Unable to open " + item.Name + ": " + ex.Message);
+                SolVeMessageBox.Show("Unable to open " + item.Name + "." + Environment.NewLine + Environment.NewLine + ex.Message,
+                    "Torritix Technologies SolVe Desktop", SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Error);
+                return;
+            }
             procedure.ProductName = package.name;
             MainWindow.SelectedProcedure = procedure;
+
+            // The wizard fills its controls from the input files the procedure declares; a
+            // cancelled dialog leaves the file unset.
+            foreach (var configurationFile in procedure.ConfigurationFiles)
+            {
+                var dialog = new Microsoft.Win32.OpenFileDialog
+                {
+                    Title = configurationFile.Label,
+                    FileName = configurationFile.DefaultName,
+                    DefaultExt = configurationFile.DefaultExtension,
+                };
+                if (dialog.ShowDialog() == true)
+                {
+                    configurationFile.PathToDataFile = dialog.FileName;
+                }
+            }
 
             if (item.LoadFullScreen)
             {

@@ -56,7 +56,7 @@ namespace HtmlToXamlConverter
                     blocks.Add(list);
                     loose = null;
                 }
-                else if (name == "div" || name == "html" || name == "body" || name == "section" || name == "blockquote" || name == "table" || name == "tbody" || name == "tr" || name == "td")
+                else if (name == "div" || name == "root" || name == "html" || name == "body" || name == "section" || name == "blockquote" || name == "table" || name == "tbody" || name == "tr" || name == "td")
                 {
                     AddBlocks(child, blocks);
                     loose = null;
