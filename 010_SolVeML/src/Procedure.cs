@@ -1445,6 +1445,7 @@ namespace SolVeML
 			IsHTML = CalculatedFinalDocList.Exists(d => d.HTMLZip != null);
 			BuildProcedureProgress = 0;
 			PDFPages = 0;
+			WhatPDFPage = 0;
 			try
 			{
 				Log.Write("Generating " + output.FullName);
@@ -1650,8 +1651,8 @@ namespace SolVeML
 						}
 					}
 				}
-				procedure.Save(output.FullName);
 				PDFPages = procedure.PageCount;
+				procedure.Save(output.FullName);
 			}
 		}
 
@@ -1719,12 +1720,16 @@ namespace SolVeML
 			// KeepSourceNumbering keeps each module's list numbering separate instead of merging
 			// it with lists in the target.
 			importoptions.KeepSourceNumbering = true;
-			// Modules ordered before the PDF sequence, or all modules when there are no PDFs, go
-			// in at the builder's cursor. Later modules are appended to the end of the document. A
-			// module whose seq equals PDFSeq while PDFs exist meets neither condition and is not
-			// inserted.
-			if (PDFcount == 0 || doc.seq < PDFSeq)
+			// Modules ordered up to the PDF sequence, or all modules when there are no PDFs, go
+			// in at the builder's cursor. Later modules are appended to the end of the document.
+			if (PDFcount == 0 || doc.seq <= PDFSeq)
 			{
+				// In a PDF, the first module after a PDF module begins on a new page, so that the
+				// PDF module's pages go in between.
+				if (IsPDF && WhatPDFPage > 0 && WhatPDFPage == builder.Document.PageCount)
+				{
+					builder.InsertBreak(BreakType.PageBreak);
+				}
 				builder.InsertDocument(doctoadd, ImportFormatMode.UseDestinationStyles, importoptions);
 			}
 			if (doc.seq > PDFSeq && PDFcount != 0)

@@ -70,17 +70,22 @@ namespace Aspose.Words
         }
 
         /// <summary>
-        /// The explicit page breaks plus one.
+        /// The pages that saving the document as .pdf would give now.
         /// </summary>
         public int PageCount
         {
-            get { return Body.Descendants<W.Break>().Count(b => b.Type != null && b.Type.Value == W.BreakValues.Page) + 1; }
+            get { return PdfRenderer.PageCount(Body); }
         }
 
+        /// <summary>
+        /// The source's content at the end of the document, beginning on a new page.
+        /// </summary>
         public void AppendDocument(Document source, ImportFormatMode mode, ImportFormatOptions options)
         {
             var sectionProperties = Body.Elements<W.SectionProperties>().LastOrDefault();
-            foreach (var block in ImportBlocks(source))
+            var blocks = ImportBlocks(source);
+            blocks.Insert(0, new W.Paragraph(new W.Run(new W.Break { Type = W.BreakValues.Page })));
+            foreach (var block in blocks)
             {
                 if (sectionProperties != null)
                     sectionProperties.InsertBeforeSelf(block);

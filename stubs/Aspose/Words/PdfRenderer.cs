@@ -1,7 +1,11 @@
-// Stands in for Aspose.Words' PDF renderer (a paid library that cannot be had here): writes the
-// visible text of a document, paragraph by paragraph, into a PDF through PDFsharp. A page break
-// starts a new page; there is no other layout.
+// Stands in for Aspose.Words' PDF renderer (a paid library that cannot be had here): lays out the
+// visible text of a document, paragraph by paragraph, on A4 pages and writes them into a PDF
+// through PDFsharp. A page break starts a new page; there is no other layout. Document.PageCount
+// counts the pages of this same layout.
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using PdfSharp;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using W = DocumentFormat.OpenXml.Wordprocessing;
@@ -11,40 +15,76 @@ namespace Aspose.Words
     internal static class PdfRenderer
     {
         private const double Margin = 50;
+        private static readonly XSize Size = PageSizeConverter.ToSize(PageSize.A4);
+
+        internal static int PageCount(W.Body body)
+        {
+            using (var measure = XGraphics.CreateMeasureContext(Size, XGraphicsUnit.Point, XPageDirection.Downwards))
+            {
+                return Layout(body, measure).Count;
+            }
+        }
 
         internal static void Save(W.Body body, string fileName)
         {
-            var pdf = new PdfDocument();
-            var font = new XFont("Arial", 10);
-            double lineHeight = font.GetHeight() * 1.2;
-            PdfPage page = null;
-            XGraphics graphics = null;
-            double y = 0;
-
-            void NewPage()
+            List<List<Tuple<string, double>>> pages;
+            using (var measure = XGraphics.CreateMeasureContext(Size, XGraphicsUnit.Point, XPageDirection.Downwards))
             {
-                graphics?.Dispose();
-                page = pdf.AddPage();
-                graphics = XGraphics.FromPdfPage(page);
-                y = Margin;
+                pages = Layout(body, measure);
             }
+            var pdf = new PdfDocument();
+            foreach (var lines in pages)
+            {
+                var page = pdf.AddPage();
+                page.Size = PageSize.A4;
+                using (var graphics = XGraphics.FromPdfPage(page))
+                {
+                    foreach (var line in lines)
+                        graphics.DrawString(line.Item1, Font, XBrushes.Black, Margin, line.Item2, XStringFormats.TopLeft);
+                }
+            }
+            pdf.Save(fileName);
+        }
 
-            NewPage();
+        private static XFont Font
+        {
+            get { return new XFont("Arial", 10); }
+        }
+
+        /// <summary>
+        /// The pages, each as its lines with their tops.
+        /// </summary>
+        private static List<List<Tuple<string, double>>> Layout(W.Body body, XGraphics measure)
+        {
+            var font = Font;
+            double lineHeight = font.GetHeight() * 1.2;
+            var pages = new List<List<Tuple<string, double>>> { new List<Tuple<string, double>>() };
+            double y = Margin;
             foreach (var paragraph in body.Descendants<W.Paragraph>())
             {
-                if (paragraph.Descendants<W.Break>().Any(b => b.Type != null && b.Type.Value == W.BreakValues.Page))
-                    NewPage();
-                foreach (var line in Lines(Text(paragraph), font, graphics, page.Width.Point - 2 * Margin))
+                if (paragraph.Descendants<W.Break>().Any(IsPageBreak))
                 {
-                    if (y + lineHeight > page.Height.Point - Margin)
-                        NewPage();
-                    graphics.DrawString(line, font, XBrushes.Black, Margin, y, XStringFormats.TopLeft);
+                    pages.Add(new List<Tuple<string, double>>());
+                    y = Margin;
+                }
+                foreach (var line in Lines(Text(paragraph), font, measure, Size.Width - 2 * Margin))
+                {
+                    if (y + lineHeight > Size.Height - Margin)
+                    {
+                        pages.Add(new List<Tuple<string, double>>());
+                        y = Margin;
+                    }
+                    pages[pages.Count - 1].Add(Tuple.Create(line, y));
                     y += lineHeight;
                 }
                 y += lineHeight / 2;
             }
-            graphics.Dispose();
-            pdf.Save(fileName);
+            return pages;
+        }
+
+        private static bool IsPageBreak(W.Break b)
+        {
+            return b.Type != null && b.Type.Value == W.BreakValues.Page;
         }
 
         /// <summary>
@@ -55,13 +95,13 @@ namespace Aspose.Words
             var visible = paragraph.Descendants<W.Run>().Where(r =>
                 r.RunProperties?.Vanish == null || (r.RunProperties.Vanish.Val != null && !r.RunProperties.Vanish.Val.Value));
             return string.Concat(visible.SelectMany(r => r.ChildElements).Select(c =>
-                c is W.Text ? ((W.Text)c).Text : c is W.Break ? "\n" : c is W.TabChar ? "    " : ""));
+                c is W.Text ? ((W.Text)c).Text : c is W.Break ? (IsPageBreak((W.Break)c) ? "" : "\n") : c is W.TabChar ? "    " : ""));
         }
 
         /// <summary>
         /// The text cut into lines that fit the width, breaking between words.
         /// </summary>
-        private static System.Collections.Generic.IEnumerable<string> Lines(string text, XFont font, XGraphics graphics, double width)
+        private static IEnumerable<string> Lines(string text, XFont font, XGraphics graphics, double width)
         {
             foreach (var part in text.Split('\n'))
             {
