@@ -51,8 +51,9 @@ namespace DevTools {
                     }
                 }
                 foreach (var element in xml.Descendants()) {
-                    var partition = (string)element.Attribute("securitypartition");
-                    var maxPartition = (string)element.Attribute("maxsecuritypartition");
+                    // An attribute on doc and bookmark, a child element on radio, checkbox and link.
+                    var partition = (string)element.Attribute("securitypartition") ?? element.Element("securitypartition")?.Value.Trim();
+                    var maxPartition = (string)element.Attribute("maxsecuritypartition") ?? element.Element("maxsecuritypartition")?.Value.Trim();
                     foreach (var value in new[] { partition, maxPartition }.Where(v => v != null && !AllowedPartitions.Contains(v))) {
                         findings.Add($"{file.Name}: security partition {value} on {element.Name} is not 0, 30, 50 or 80");
                     }
@@ -86,12 +87,32 @@ namespace DevTools {
             if (choice != "Listomodules" && !limits.ContainsKey(choice ?? "")) {
                 return;
             }
-            var solveml = string.Concat(SolVeMLFiles(package).Select(f => File.ReadAllText(f.FullName)));
-            var modules = package.moduleFolder.GetFiles("*", SearchOption.AllDirectories).Select(m => m.Name).OrderBy(n => n).ToList();
+            var modules = ModuleNames(package);
+            var unused = UnusedModules(package);
             var lines = choice == "Listomodules"
-                ? modules.Select(m => m + (solveml.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0 ? ": used" : ": unused"))
-                : modules.Where(m => solveml.IndexOf(m, StringComparison.OrdinalIgnoreCase) < 0).Take(limits[choice]);
+                ? modules.Select(m => m + (unused.Contains(m) ? ": unused" : ": used"))
+                : unused.Take(limits[choice]);
             OpenReport(Path.Combine(contentFolder.FullName, $"{package.name} modules.txt"), lines);
+        }
+
+        /// <summary>
+        /// The module files, in name order, whose names none of the module references of the
+        /// package's readable SolVeML files ends in.
+        /// </summary>
+        public List<string> UnusedModules(Package package) {
+            var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var file in SolVeMLFiles(package)) {
+                try {
+                    used.UnionWith(ModuleReferences(XDocument.Load(file.FullName)).Select(Path.GetFileName));
+                } catch (Exception) {
+                    // ContentCheck reports the files that cannot be read.
+                }
+            }
+            return ModuleNames(package).Where(m => !used.Contains(m)).ToList();
+        }
+
+        private static List<string> ModuleNames(Package package) {
+            return package.moduleFolder.GetFiles("*", SearchOption.AllDirectories).Select(m => m.Name).OrderBy(n => n).ToList();
         }
 
         /// <summary>

@@ -74,19 +74,31 @@ namespace SolVeDesktop.Tests
 
             foreach (var faulty in new[]
             {
-                "<root><doc>missing.docx</doc></root>",
-                "<root><doc HTMLZip=\"missing.zip\">page.html</doc></root>",
-                "<root><radio securitypartition=\"40\"/></root>",
-                "<root><radio securitypartition=\"50\" maxsecuritypartition=\"30\"/></root>",
-                "<root><text>Call John at 555-123-4567</text></root>",
-                "<root><text>Write to john.doe@example.com</text></root>"
+                new[] { "<root><doc>missing.docx</doc></root>", "missing module missing.docx" },
+                new[] { "<root><doc HTMLZip=\"missing.zip\">page.html</doc></root>", "missing module missing.zip" },
+                new[] { "<root><radio><securitypartition>40</securitypartition></radio></root>", "security partition 40 on radio" },
+                new[] { "<root><radio securitypartition=\"50\" maxsecuritypartition=\"30\"/></root>", "maxsecuritypartition 30" },
+                new[] { "<root><text>Call John at 555-123-4567</text></root>", "555-123-4567" },
+                new[] { "<root><text>Write to john.doe@example.com</text></root>", "john.doe@example.com" }
             })
             {
-                var package = PackageWith(faulty);
+                var package = PackageWith(faulty[0]);
                 checker.ContentCheck(package);
-                Assert.True(checker.HasErrors, faulty);
-                Assert.True(File.Exists(ReportOf(package)));
+                Assert.True(checker.HasErrors, faulty[0]);
+                using (var report = ZipFile.OpenRead(ReportOf(package)))
+                using (var text = new StreamReader(report.GetEntry("word/document.xml").Open()))
+                {
+                    Assert.Contains(faulty[1], text.ReadToEnd());
+                }
             }
+        }
+
+        [Fact]
+        public void UnusedModulesGoByFileNameNotByText()
+        {
+            var package = PackageWith("<root><doc>data.docx</doc><media>%lang%clip.mp4</media></root>", "a.docx", "data.docx", "clip.mp4");
+
+            Assert.Equal(new[] { "a.docx" }, new DevToolsClass().UnusedModules(package));
         }
 
         [Fact]

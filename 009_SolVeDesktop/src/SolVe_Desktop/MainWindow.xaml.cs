@@ -1002,16 +1002,16 @@ namespace SolVe_Desktop
             }
 
             // In developer mode, the automatic content check starts when a package is open and no
-            // check is already flagged. It is skipped when "Content Checkup.docx" has a last-write
-            // day equal to today's day number.
+            // check is already flagged. It is skipped when "Content Checkup.docx" was last written
+            // today.
             if (SelectedPackage != null && DeveloperMode && !contentcheckrunning)
             {
                 DeveloperToolsMenu.IsEnabled = true;
                 contentcheckrunning = true;
                 var oldContentCheckFile = new FileInfo($@"{SolVeContentFolder.FullName}\Content Checkup.docx");
                 if ((!oldContentCheckFile.Exists) || (oldContentCheckFile.Exists &&
-                                                      oldContentCheckFile.LastWriteTime.Day !=
-                                                      DateTime.Today.Day))
+                                                      oldContentCheckFile.LastWriteTime.Date !=
+                                                      DateTime.Today))
                 {
                     {
                         LogActivity("Checking for PII, missing content, and proper security settings");
