@@ -3,7 +3,8 @@ using System.Windows;
 namespace SolVe_Desktop
 {
     /// <summary>
-    /// Shown on first start; MainWindow.DisplayEULA records the acceptance once it closes.
+    /// Shown on first start; only Accept gives a true dialog result, which MainWindow.DisplayEULA
+    /// records. Closed any other way, the program ends there.
     /// </summary>
     public partial class EULA : Window
     {
@@ -14,7 +15,7 @@ namespace SolVe_Desktop
 
         private void AcceptButton_Click(object sender, RoutedEventArgs e)
         {
-            Close();
+            DialogResult = true;
         }
     }
 }

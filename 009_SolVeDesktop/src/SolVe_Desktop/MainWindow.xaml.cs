@@ -1518,7 +1518,10 @@ namespace SolVe_Desktop
         private void DisplayEULA()
         {
             var EULAPrompt = new EULA();
-            EULAPrompt.ShowDialog();
+            if (EULAPrompt.ShowDialog() != true)
+            {
+                Environment.Exit(0);
+            }
             UserPreferences.HasAcceptedEULA = true;
             UserPreferences.WriteToDisk(new FileInfo($@"{SolVeContentFolder.FullName}\userprefs.xml"));
         }
