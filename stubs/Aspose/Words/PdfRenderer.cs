@@ -19,28 +19,21 @@ namespace Aspose.Words
 
         internal static int PageCount(W.Body body)
         {
-            using (var measure = XGraphics.CreateMeasureContext(Size, XGraphicsUnit.Point, XPageDirection.Downwards))
-            {
-                return Layout(body, measure).Count;
-            }
+            return Layout(body).Count;
         }
 
         internal static void Save(W.Body body, string fileName)
         {
-            List<List<Tuple<string, double>>> pages;
-            using (var measure = XGraphics.CreateMeasureContext(Size, XGraphicsUnit.Point, XPageDirection.Downwards))
-            {
-                pages = Layout(body, measure);
-            }
+            var font = Font;
             var pdf = new PdfDocument();
-            foreach (var lines in pages)
+            foreach (var lines in Layout(body))
             {
                 var page = pdf.AddPage();
                 page.Size = PageSize.A4;
                 using (var graphics = XGraphics.FromPdfPage(page))
                 {
                     foreach (var line in lines)
-                        graphics.DrawString(line.Item1, Font, XBrushes.Black, Margin, line.Item2, XStringFormats.TopLeft);
+                        graphics.DrawString(line.Item1, font, XBrushes.Black, Margin, line.Item2, XStringFormats.TopLeft);
                 }
             }
             pdf.Save(fileName);
@@ -54,30 +47,33 @@ namespace Aspose.Words
         /// <summary>
         /// The pages, each as its lines with their tops.
         /// </summary>
-        private static List<List<Tuple<string, double>>> Layout(W.Body body, XGraphics measure)
+        private static List<List<Tuple<string, double>>> Layout(W.Body body)
         {
             var font = Font;
             double lineHeight = font.GetHeight() * 1.2;
             var pages = new List<List<Tuple<string, double>>> { new List<Tuple<string, double>>() };
             double y = Margin;
-            foreach (var paragraph in body.Descendants<W.Paragraph>())
+            using (var measure = XGraphics.CreateMeasureContext(Size, XGraphicsUnit.Point, XPageDirection.Downwards))
             {
-                if (paragraph.Descendants<W.Break>().Any(IsPageBreak))
+                foreach (var paragraph in body.Descendants<W.Paragraph>())
                 {
-                    pages.Add(new List<Tuple<string, double>>());
-                    y = Margin;
-                }
-                foreach (var line in Lines(Text(paragraph), font, measure, Size.Width - 2 * Margin))
-                {
-                    if (y + lineHeight > Size.Height - Margin)
+                    if (paragraph.Descendants<W.Break>().Any(IsPageBreak))
                     {
                         pages.Add(new List<Tuple<string, double>>());
                         y = Margin;
                     }
-                    pages[pages.Count - 1].Add(Tuple.Create(line, y));
-                    y += lineHeight;
+                    foreach (var line in Lines(Text(paragraph), font, measure, Size.Width - 2 * Margin))
+                    {
+                        if (y + lineHeight > Size.Height - Margin)
+                        {
+                            pages.Add(new List<Tuple<string, double>>());
+                            y = Margin;
+                        }
+                        pages[pages.Count - 1].Add(Tuple.Create(line, y));
+                        y += lineHeight;
+                    }
+                    y += lineHeight / 2;
                 }
-                y += lineHeight / 2;
             }
             return pages;
         }
