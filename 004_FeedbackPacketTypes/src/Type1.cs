@@ -380,7 +380,19 @@ namespace FeedbackPacketTypes
         /// <summary>
         /// Something like "v3.5Client  3.5.21022"
         /// </summary>
+        [XmlIgnore]
         public List<string> InstalleddotNetVersions { get; set; } 
+
+        /// <summary>
+        /// InstalleddotNetVersions as serialized: an array is replaced on deserialization, where a list
+        /// would be appended to the receiver's own registry data that the constructor gathered
+        /// </summary>
+        [XmlArray("InstalleddotNetVersions")]
+        public string[] InstalleddotNetVersionsArray
+        {
+            get { return InstalleddotNetVersions.ToArray(); }
+            set { InstalleddotNetVersions = new List<string>(value); }
+        }
 
         /// <summary>
         /// Free space in bytes
@@ -432,15 +444,17 @@ namespace FeedbackPacketTypes
         private static IEnumerable<string> Get45or451FromRegistry()
         {
             var versions = new List<string>();
-            using (Microsoft.Win32.RegistryKey ndpKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
+            using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
+            using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
             {
-                int releaseKey = (int)ndpKey.GetValue("Release");
+                // No v4 Full key (or no Release value) means no 4.5 or later
+                int releaseKey = (int)(ndpKey?.GetValue("Release") ?? 0);
                 if (releaseKey == 378389)
                 {
                     // Tell 'em they have 4.5, if they're 4.5
                     versions.Add("4.5");
                 }
-                if (releaseKey == 378758)
+                if (releaseKey == 378675 || releaseKey == 378758)
                 {
                     // Tell 'em they have 4.5.1, if they're 4.5.1
                     versions.Add("4.5.1");
@@ -454,9 +468,10 @@ namespace FeedbackPacketTypes
             // Opens the registry key for the .NET Framework entry.
             var versions = new List<string>();
 
-            using (Microsoft.Win32.RegistryKey ndpKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "").OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
+            using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, ""))
+            using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
             {
-                foreach (string versionKeyName in ndpKey.GetSubKeyNames())
+                foreach (string versionKeyName in ndpKey?.GetSubKeyNames() ?? new string[0])
                 {
                     if (versionKeyName.StartsWith("v"))
                     {
@@ -477,6 +492,7 @@ namespace FeedbackPacketTypes
                         }
                         if (name != "")
                         {
+                            versionKey.Dispose();
                             continue;
                         }
                         foreach (string subKeyName in versionKey.GetSubKeyNames())
@@ -486,6 +502,7 @@ namespace FeedbackPacketTypes
                             if (name != "")
                                 sp = subKey.GetValue("SP", "").ToString();
                             install = subKey.GetValue("Install", "").ToString();
+                            subKey.Dispose();
                             if (install == "")
                                 versions.Add(versionKeyName + "  " + name);
                             else
@@ -501,6 +518,7 @@ namespace FeedbackPacketTypes
                             }
 
                         }
+                        versionKey.Dispose();
                     }
                 }
             }

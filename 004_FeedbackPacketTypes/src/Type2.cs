@@ -90,16 +90,16 @@ namespace FeedbackPacketTypes
             return Compression.Compress(Serialize());
         }
 
-        public static Type1 DeSerialize(byte[] arrayBytes)
+        public static Type2 DeSerialize(byte[] arrayBytes)
         {
             using (MemoryStream memoryStream = new MemoryStream(arrayBytes))
             {
-                XmlSerializer serializer = new XmlSerializer(typeof(Type1));
-                return (Type1)serializer.Deserialize(memoryStream);
+                XmlSerializer serializer = new XmlSerializer(typeof(Type2));
+                return (Type2)serializer.Deserialize(memoryStream);
             }
         }
 
-        public static Type1 DecompressAndDeserialize(byte[] compressedBytes)
+        public static Type2 DecompressAndDeserialize(byte[] compressedBytes)
         {
             return DeSerialize(Compression.Decompress(compressedBytes));
         }
