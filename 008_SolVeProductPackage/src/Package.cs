@@ -54,10 +54,12 @@ namespace SolVe_Product_Package
             {
                 // Only elements with known names are used; any other element is read past without
                 // effect.
-                using (XmlReader xmlReader = XmlReader.Create(f.OpenText()))
+                using (XmlReader xmlReader = XmlReader.Create(f.OpenText(), new XmlReaderSettings { CloseInput = true }))
                 {
                     xmlReader.MoveToContent();
-                    while (xmlReader.Read())
+                    // The Read* calls below already leave the reader on the next node, so the
+                    // loop reads on only where nothing was consumed.
+                    while (!xmlReader.EOF)
                     {
                         if ((xmlReader.NodeType == XmlNodeType.Element))
                         {
@@ -91,6 +93,7 @@ namespace SolVe_Product_Package
                                     // ReadSubtree limits LoadMenu to this Menu element. The
                                     // resulting tree is already pruned for _activePartition.
                                     menuTree = new SolveMenu(LoadMenu(xmlReader.ReadSubtree(), _activePartition, packageFolder), packageFolder);
+                                    xmlReader.Read();
                                     break;
                                 case "BasicDoc":
                                     BasicDoc = new FileInfo(Path.Combine(packageFolder, xmlReader.ReadElementString()));
@@ -106,8 +109,13 @@ namespace SolVe_Product_Package
                                 case "Message":
                                     message = xmlReader.ReadElementString();
                                     break;
+                                default:
+                                    xmlReader.Read();
+                                    break;
                             }
                         }
+                        else
+                            xmlReader.Read();
                     }
                 }
                 consistent = true;
@@ -149,7 +157,7 @@ namespace SolVe_Product_Package
                 using (XmlReader xmlReader = XmlReader.Create(ValvaRen.Encryption.ReadEncryptedFile(f.FullName, ValvaRen.Encryption.StringToBinArray(encryptionKey))))
                 {
                     xmlReader.MoveToContent();
-                    while (xmlReader.Read())
+                    while (!xmlReader.EOF)
                     {
                         if ((xmlReader.NodeType == XmlNodeType.Element))
                         {
@@ -178,6 +186,7 @@ namespace SolVe_Product_Package
                                     break;
                                 case "Menu":
                                     menuTree = new SolveMenu(LoadMenu(xmlReader.ReadSubtree(), _activePartition, packageFolder), packageFolder);
+                                    xmlReader.Read();
                                     break;
                                 case "BasicDoc":
                                     BasicDoc = new FileInfo(Path.Combine(packageFolder, xmlReader.ReadElementString()));
@@ -191,9 +200,14 @@ namespace SolVe_Product_Package
                                 case "Message":
                                     message = xmlReader.ReadElementString();
                                     break;
+                                default:
+                                    xmlReader.Read();
+                                    break;
                             }
 
                         }
+                        else
+                            xmlReader.Read();
                     }
                 }
                 consistent = true;
@@ -266,17 +280,17 @@ namespace SolVe_Product_Package
                         }
                     }
                 }
-                else if (xmlReader.NodeType == XmlNodeType.EndElement && TemporaryItemGroup != null)
+                else if (xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Name == "ItemGroup" && TemporaryItemGroup != null)
                 {
-                    // Each end tag returns to the enclosing group; at the outermost level Parent
-                    // is null, so later siblings go back under root.
+                    // Each ItemGroup end tag returns to the enclosing group; at the outermost level
+                    // Parent is null, so later siblings go back under root.
                     TemporaryItemGroup = TemporaryItemGroup.Parent;
                 }
                 else if (xmlReader.NodeType == XmlNodeType.Text)
                 {
                     // Text directly inside an ItemGroup is stored as a string item. Text outside
-                    // any group has no open group to receive it.
-                    TemporaryItemGroup.Items.Add(xmlReader.Value);
+                    // any group goes under root.
+                    (TemporaryItemGroup ?? MenuTree).Items.Add(xmlReader.Value);
                 }
             }
             return PruneTree(MenuTree, _activePartition);
@@ -312,10 +326,10 @@ namespace SolVe_Product_Package
                 {
                     SolveMenuItem item = (SolveMenuItem)items;
                     // An item is kept when its SecurityPartition is at or below the active
-                    // partition and its MaxSecurityPartition is either 0 or exactly the active
+                    // partition and its MaxSecurityPartition is either 0 or at or above the active
                     // one. For example, with active = 3: (2,0) is kept, (2,3) is kept, (2,5) is
-                    // dropped and (4,0) is dropped.
-                    if (item.SecurityPartition <= _activePartition && _activePartition == item.MaxSecurityPartition)
+                    // kept, (2,2) is dropped and (4,0) is dropped.
+                    if (item.SecurityPartition <= _activePartition && _activePartition <= item.MaxSecurityPartition)
                         tempGroup.Items.Add(item);
                     else if ((item.SecurityPartition <= _activePartition) && (item.MaxSecurityPartition == 0))
                         tempGroup.Items.Add(item);

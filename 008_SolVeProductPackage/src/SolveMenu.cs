@@ -267,9 +267,9 @@ namespace SolVe_Product_Package
         }
 
         /// <summary>
-        /// A blocked extension shows a stop message, opens the folder that contains the file, and
-        /// then ends the whole process with exit code 0, so nothing after the loop runs. Any other
-        /// link is handed to the shell, which opens it with its associated program.
+        /// A blocked extension shows a stop message, opens the folder that contains the file (a
+        /// web link has none), and returns without opening the link. Any other link is handed to
+        /// the shell, which opens it with its associated program.
         /// </summary>
         public void OpenHyperlink()
         {
@@ -278,9 +278,13 @@ namespace SolVe_Product_Package
                 if(Hyperlink.EndsWith(item, StringComparison.OrdinalIgnoreCase))
                 {
                     System.Windows.Forms.MessageBox.Show("Executing this may be a security risk and is not allowed to be run from SolVe Desktop.", "NOT ALLOWED", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Stop);
-                    FileInfo archivo = new FileInfo(Hyperlink);
-                    Process.Start(new ProcessStartInfo(archivo.DirectoryName) { UseShellExecute = true });
-                    System.Environment.Exit(0);
+                    // A web link has no folder to open
+                    if (Uri.TryCreate(Hyperlink, UriKind.Absolute, out Uri link) && link.IsFile)
+                    {
+                        FileInfo archivo = new FileInfo(link.LocalPath);
+                        Process.Start(new ProcessStartInfo(archivo.DirectoryName) { UseShellExecute = true });
+                    }
+                    return;
                 }
             }
             try

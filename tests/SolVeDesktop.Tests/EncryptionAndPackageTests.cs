@@ -15,17 +15,17 @@ namespace SolVeDesktop.Tests
         private const string Key = "00112233445566778899aabbccddeeff00112233445566778899AABBCCDDEEFF";
 
         private const string PackageXml =
-            "<SolVePackage>\n<ProductName>PowerWidget</ProductName>\n<Version>2.1</Version>\n<ReleaseDate>March 2021</ReleaseDate>\n" +
+            "<SolVePackage><ProductName>PowerWidget</ProductName><Version>2.1</Version><ReleaseDate>March 2021</ReleaseDate>" +
             "<Menu>" +
             "<ItemGroup Label=\"Install\" Tooltip=\"Installing\" OpenExpanded=\"true\">" +
             "<Item Label=\"Basic\" SolVeML=\"basic.xml\" SecurityPartition=\"30\"/>" +
-            "<Item Label=\"Secret\" SolVeML=\"secret.xml\" SecurityPartition=\"80\"/>" +
+            "<Item Label=\"Secret\" SolVeML=\"secret.xml\" SecurityPartition=\"80\"></Item>" +
             "<Item Label=\"OtherPartition\" SolVeML=\"other.xml\" SecurityPartition=\"30\" MaxSecurityPartition=\"80\"/>" +
             "<Item Label=\"ExactPartition\" SolVeML=\"exact.xml\" SecurityPartition=\"30\" MaxSecurityPartition=\"50\"/>" +
             "<Item Label=\"Guide\" Hyperlink=\"https://example.invalid/guide\"/>" +
             "</ItemGroup>" +
             "<ItemGroup Label=\"Internal\" SecurityPartition=\"80\"><Item Label=\"Hidden\" SolVeML=\"hidden.xml\"/></ItemGroup>" +
-            "</Menu>\n</SolVePackage>";
+            "</Menu></SolVePackage>";
 
         [Fact]
         public void EncryptedArrayRoundTripsAndAWrongKeyThrows()
@@ -71,9 +71,9 @@ namespace SolVeDesktop.Tests
             Assert.Equal(new[] { "Install" }, groups.Select(g => g.Name));
             Assert.True(groups[0].IsExpanded);
             var items = groups[0].Items.Cast<SolveMenuItem>().ToList();
-            Assert.Equal(new[] { "Basic", "ExactPartition", "Guide" }, items.Select(i => i.Name));
+            Assert.Equal(new[] { "Basic", "OtherPartition", "ExactPartition", "Guide" }, items.Select(i => i.Name));
             Assert.True(items[0].IsAProcedure());
-            Assert.True(items[2].IsAHyperlink());
+            Assert.True(items[3].IsAHyperlink());
         }
 
         [Fact]
@@ -83,6 +83,7 @@ namespace SolVeDesktop.Tests
             File.WriteAllText(path, PackageXml);
 
             AssertPackage(new Package(new FileInfo(path), 50));
+            using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
         }
 
         [Fact]
