@@ -136,12 +136,16 @@ namespace SolVe_Desktop
         {
             // First throws if the query returns no objects. A null Caption returns early and skips
             // the OS, .NET and folder rows.
-            object version = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem")
-                .Get().OfType<ManagementObject>().Select(delegate (ManagementObject x)
+            object version;
+            using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+            using (ManagementObjectCollection results = searcher.Get())
+            {
+                version = results.OfType<ManagementObject>().Select(delegate (ManagementObject x)
                 {
                     return x.GetPropertyValue("Caption");
                 })
                 .First();
+            }
             if (version == null)
             {
                 return;

@@ -54,7 +54,7 @@ namespace SolVe_Desktop
 
                     StatusText.Text = "Authenticating...";
                     webView.Source = _authenticationUri;
-                });
+                }).Task.Unwrap();
             }
             catch (Exception ex)
             {

@@ -65,7 +65,7 @@ namespace SolVe_Desktop
       // which already exists.
       for (int i = 1; i < 500; i++)
       {
-        string tempFilename = MainWindow.SelectedPackage.name + "_" + MainWindow.SelectedProcedure.Title + "-" + outputFilename
+        string tempFilename = MainWindow.SelectedPackage.name + "_" + string.Join("-", MainWindow.SelectedProcedure.Title.Split(charsToTrim)) + "-" + outputFilename
                               + "-" + i + OutputExtension();
 
         _outputFilePath = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
@@ -194,6 +194,7 @@ namespace SolVe_Desktop
       }
       catch (Exception ex)
       {
+        button1.IsEnabled = true;
         SolVeMessageBox.Show("Error occurred during generation: " + ex.Message,
           "Torritix Technologies SolVe Desktop", SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Error);
       }
@@ -201,9 +202,9 @@ namespace SolVe_Desktop
 
     private void CopyFile()
     {
-      // File.Copy without overwrite throws if the target already exists. The copy is then opened
-      // with the shell's associated program.
-      File.Copy(MainWindow.SelectedProcedure.CalculatedFinalMediaList[0].file.FullName, _outputFilePath.FullName);
+      // An existing target was confirmed for overwriting in the save dialog. The copy is then
+      // opened with the shell's associated program.
+      File.Copy(MainWindow.SelectedProcedure.CalculatedFinalMediaList[0].file.FullName, _outputFilePath.FullName, true);
       Process.Start(new ProcessStartInfo(_outputFilePath.FullName) {UseShellExecute = true});
     }
 
@@ -246,6 +247,7 @@ namespace SolVe_Desktop
       }
       catch (Exception ex)
       {
+        button1.IsEnabled = true;
         SolVeMessageBox.Show("Error occured during generation: " + ex.Message,
           "Torritix Technologies SolVe Desktop", SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Error);
       }
@@ -272,7 +274,7 @@ namespace SolVe_Desktop
         };
 
       MainWindow.TasksThatNeedToBeTerminatedProperly.Add(
-        Task.Factory.StartNew(() => QueueFeedbackForTransmissionAsync(feedbackEnvelope)));
+        Task.Run(() => QueueFeedbackForTransmissionAsync(feedbackEnvelope)));
     }
 
     private static FeedbackPacketTypes.Type1 BuildType1Packet(string feedbackId)
@@ -366,9 +368,13 @@ namespace SolVe_Desktop
     {
       string extension;
       string filter = null;
-      // The filter follows only the Word setting, even when a media file decides the real
-      // extension.
-      if (Procedure.WordOutput)
+      // A media file decides the extension as in OutputExtension; otherwise the Word setting does.
+      if (MainWindow.SelectedProcedure.FinalMediaList().Count > 0)
+      {
+        extension = OutputExtension();
+        filter = "Media files|*" + extension;
+      }
+      else if (Procedure.WordOutput)
       {
         extension = ".docx";
         filter = "Microsoft Word documents|*.docx";

@@ -10,11 +10,14 @@ namespace SolVe_Desktop
         {
             InitializeComponent();
             LogListView.ItemsSource = MainWindow.ActivityDetailedList;
-            ((INotifyCollectionChanged)LogListView.ItemsSource).CollectionChanged += (s, e) =>
+            NotifyCollectionChangedEventHandler scrollToEnd = (s, e) =>
             {
                 if (e.Action == NotifyCollectionChangedAction.Add)
                     LogListView.ScrollIntoView(LogListView.Items[LogListView.Items.Count - 1]);
             };
+            ((INotifyCollectionChanged)LogListView.ItemsSource).CollectionChanged += scrollToEnd;
+            // The list outlives the window, so a closed window lets go of it.
+            Closed += (s, e) => ((INotifyCollectionChanged)MainWindow.ActivityDetailedList).CollectionChanged -= scrollToEnd;
         }
 
         private void ButtonBase_OnClick(object sender, RoutedEventArgs e)

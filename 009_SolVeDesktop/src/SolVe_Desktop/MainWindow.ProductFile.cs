@@ -32,9 +32,16 @@ namespace SolVe_Desktop
     {
         #region GLOBALS
 
-        internal readonly string ProductName;
+        // Public and writable, like the properties below, so that SaveProductFilesetToDisk's
+        // XmlSerializer writes them.
+        public string ProductName;
 
         private readonly List<ProductFile> _listOfFiles = new List<ProductFile>();
+
+        public List<ProductFile> Files
+        {
+            get { return _listOfFiles; }
+        }
 
         private readonly SecureConnection _secureConnection;
 
@@ -51,11 +58,13 @@ namespace SolVe_Desktop
         public string ReleaseNotes
         {
             get { return _releaseNotes; }
+            set { _releaseNotes = value; }
         }
 
         public DateTime PublishDate
         {
             get { return _publishDate; }
+            set { _publishDate = value; }
         }
 
 
@@ -174,8 +183,7 @@ namespace SolVe_Desktop
 
 
         /// <summary>
-        /// Each decompressed byte becomes one char with the same code, so 0x41 becomes 'A'. A read
-        /// error ends the loop and returns whatever was decoded before it.
+        /// The decompressed bytes are decoded as UTF-8. A read error returns null.
         /// </summary>
         private static string Decompress(byte[] byteArray)
         {
@@ -188,19 +196,21 @@ namespace SolVe_Desktop
                 using (var decompress = new GZipStream(stream, CompressionMode.Decompress))
                 {
                     var buffer = new byte[1024];
+                    // The decoder keeps a UTF-8 sequence that is split across two reads whole
+                    var decoder = Encoding.UTF8.GetDecoder();
+                    var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
                     int nRead;
                     try
                     {
                         //read our decompression buffer and convert it to a string
                         while ((nRead = decompress.Read(buffer, 0, buffer.Length)) != 0)
-                            for (int i = 0; i < nRead; ++i) fileAsString.Append((char) buffer[i]);
+                            fileAsString.Append(chars, 0, decoder.GetChars(buffer, 0, nRead, chars, 0));
                     }
                     catch (Exception)
                     {
-                        //ignored because I have no how to catch an exception thrown by decompress that isn't an exception
-                        //due to normal operation. It doesn't have an EOF, Open or CanRead method and you can't grab the inner
-                        //exception from the call stack.
-                        fileAsString.Append(string.Empty);
+                        // A truncated or corrupted manifest: the caller gets null rather than
+                        // the part read before the error.
+                        return null;
                     }
                 }
             }
@@ -248,6 +258,7 @@ namespace SolVe_Desktop
                     //Now should have the temp file setup and the target file exists locally in the precached folder.
                     //We need to decompress it and write it to its final location relative to the content folder with
                     //the specified file name.
+                    result = 0;
                     foreach (ProductFile pf in pfList)
                     {
                         var targetFileInfo = new FileInfo(Path.Combine(MainWindow.SolVeContentFolder.FullName,
@@ -454,9 +465,8 @@ namespace SolVe_Desktop
             var preCachedContentInventory = new ContentInventory();
             FileInfo preCachedContentInventoryFile =
                 new FileInfo(Path.Combine(MainWindow.PreCacheFolder.FullName, ProductName, ProductName + ".inv"));
-            // The precache inventory is used only for its file count here. When that count equals
-            // the product folder's count, the folder is not rescanned and existingProductFiles
-            // stays empty.
+            // When the precache inventory holds as many files as the product folder, it stands for
+            // that folder's inventory; otherwise the folder is scanned anew.
             if (preCachedContentInventoryFile.Exists) preCachedContentInventory = ContentInventory.ReadInventoryFromDisk(preCachedContentInventoryFile);
 
             if (productFilesetFolderInfo.Exists)
@@ -468,28 +478,28 @@ namespace SolVe_Desktop
                     MainWindow.LogActivity(ProductName + ": Checking for existing content.");
                     preCachedContentInventory = new ContentInventory(productFilesetFolderInfo);
                     MainWindow.LogActivity(ProductName + ": Finished checking for existing content.");
+                }
 
-                    // Files not in this manifest are deleted. Matching files become
-                    // existingProductFiles. A file that fails to delete is logged, skipped, and
-                    // left out of that list.
-                    foreach (ProductFile pf in preCachedContentInventory.Inventory)
-                    {
-                        //see if each file in this inventory belongs in the solve being updated
-                        if (!MatchFound(pf))
-                            //Destroy it if not
-                            try
-                            {
-                                var content = new FileInfo(Path.Combine(MainWindow.SolVeContentFolder.FullName,
-                                    pf.RelativePath, pf.FileName));
-                                content.Delete();
-                            }
-                            catch (Exception e)
-                            {
-                                MainWindow.LogActivity(ProductName + ": Unable to remove " + pf.FileName + ": " +
-                                                       e.Message);
-                            }
-                        else existingProductFiles.Add(pf);
-                    }
+                // Files not in this manifest are deleted. Matching files become
+                // existingProductFiles. A file that fails to delete is logged, skipped, and
+                // left out of that list.
+                foreach (ProductFile pf in preCachedContentInventory.Inventory)
+                {
+                    //see if each file in this inventory belongs in the solve being updated
+                    if (!MatchFound(pf))
+                        //Destroy it if not
+                        try
+                        {
+                            var content = new FileInfo(Path.Combine(MainWindow.SolVeContentFolder.FullName,
+                                pf.RelativePath, pf.FileName));
+                            content.Delete();
+                        }
+                        catch (Exception e)
+                        {
+                            MainWindow.LogActivity(ProductName + ": Unable to remove " + pf.FileName + ": " +
+                                                   e.Message);
+                        }
+                    else existingProductFiles.Add(pf);
                 }
             }
 
@@ -598,7 +608,8 @@ namespace SolVe_Desktop
                 bytesDownloaded += completedTask.Result;
 
                 //rate limited to every 10 seconds for readability of logs
-                if ((DateTime.Now - start).TotalSeconds > 10)
+                // Until a byte has arrived there is no rate to estimate from.
+                if ((DateTime.Now - start).TotalSeconds > 10 && bytesDownloaded > 0)
                 {
                     start = DateTime.Now;
                     var recentByteExchange = bytesDownloaded / (DateTime.Now - timeInProgress).TotalSeconds;

@@ -211,11 +211,11 @@ namespace SolVe_Desktop
             SetupGUIScrollingLog();
             ConfigureContentFolders();
 
-            //must happen after content folders are configured
-            EstablishNetworkConnection();
-
             PrepareLog();
             LoadPreferences();
+
+            //must happen after content folders are configured and the proxy configuration is loaded
+            EstablishNetworkConnection();
             // Developer mode skips the EULA. LoadPreferences does not read userprefs.xml in that
             // mode, so HasAcceptedEULA keeps its default there.
             if (!UserPreferences.HasAcceptedEULA && !DeveloperMode)
@@ -708,10 +708,9 @@ namespace SolVe_Desktop
                 TimeStamp = DateTime.UtcNow,
                 Message = feedback.SerializeAndCompress()
             };
-            // StartNew with an async lambda produces a Task<Task>. The stored outer task completes
-            // as soon as the lambda reaches its first await, so the wait in MainWindow_OnClosing
-            // covers only the start of the send, not its network round trip.
-            TasksThatNeedToBeTerminatedProperly.Add(Task.Factory.StartNew(async () => await QueueFeedbackForTransmissionAsync(feedbackEnvelope)));
+            // Task.Run unwraps the async lambda, so the wait in MainWindow_OnClosing covers the
+            // whole send.
+            TasksThatNeedToBeTerminatedProperly.Add(Task.Run(async () => await QueueFeedbackForTransmissionAsync(feedbackEnvelope)));
         }
 
         /// <summary>
@@ -821,9 +820,7 @@ namespace SolVe_Desktop
                 Message = feedback.SerializeAndCompress()
             };
 
-            // Same Task<Task> shape as in SendMetrics: the stored task finishes when the send
-            // starts, not when it ends.
-            TasksThatNeedToBeTerminatedProperly.Add(Task.Factory.StartNew(async () => await SilentlyQueueFeedbackForTransmissionAsync(feedbackEnvelope)));
+            TasksThatNeedToBeTerminatedProperly.Add(Task.Run(async () => await SilentlyQueueFeedbackForTransmissionAsync(feedbackEnvelope)));
         }
 
         /// <summary>
@@ -1263,7 +1260,7 @@ namespace SolVe_Desktop
                         SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Warning);
                     DeauthorizeMenu.Visibility = Visibility.Visible;
 
-                    if (ActivePartition == EmployeePartition)
+                    if (ActiveKeyChain.BasePartition == EmployeePartition)
                     {
                         DeauthorizeNodeleteMenu.Visibility = Visibility.Visible;
                     }

@@ -40,12 +40,12 @@ namespace SolVe_Desktop
 
             _newState = (Process.GetProcessesByName(_name).Length > 0);
 
-                // The event is raised before _currentState is updated, so a handler that reads
-                // CurrentState during the event still sees the old value.
+                // _currentState is updated before the event, so a handler that reads
+                // CurrentState during the event sees the new value.
                 if (_newState != _currentState)
                 {
-                    OnPropertyChanged("CurrentState");
                     _currentState = _newState;
+                    OnPropertyChanged("CurrentState");
                 }
 
             } while (true);

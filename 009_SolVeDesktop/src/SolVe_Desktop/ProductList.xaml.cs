@@ -87,6 +87,7 @@ namespace SolVe_Desktop
             // every load, before BuildProductList fills them.
             AvailableProducts = new System.Collections.ObjectModel.ObservableCollection<ProductIcon>();
             MyProducts = new System.Collections.ObjectModel.ObservableCollection<ProductIcon>();
+            LocalPackages = new List<Package>();
             BuildProductList();
 
             NextButton_Setup(false);
@@ -219,13 +220,14 @@ namespace SolVe_Desktop
                     MainWindow.AlreadyPromptedToUpdate = true; //global variable
                     foreach (string p in productsWithUpdatesAvailable)
                     {
-                        // The break is required because removing from AvailableProducts inside its
-                        // own foreach would throw when enumeration continues.
-                        foreach (ProductIcon pi in AvailableProducts)
+                        // The outdated products are installed ones, listed under My Products. The
+                        // break is required because removing from MyProducts inside its own
+                        // foreach would throw when enumeration continues.
+                        foreach (ProductIcon pi in MyProducts)
                         {
                             if (pi.Title == p)
                             {
-                                AvailableProducts.Remove(pi);
+                                MyProducts.Remove(pi);
                                 break;
                             }
                         }
@@ -291,6 +293,8 @@ namespace SolVe_Desktop
                     string packageKey = "";
                     int packagePartition = 0;
                     int actualPartition;
+                    // Developer mode may run without a keychain; then no package has a key.
+                    if (MainWindow.ActiveKeyChain != null)
                         //packages not stored in a manifest directory are only present if they are in the chain.
                         foreach (ContentKey ckey in MainWindow.ActiveKeyChain.ContentSpecificKeys)
                         {

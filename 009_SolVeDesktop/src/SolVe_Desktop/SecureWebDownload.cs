@@ -63,40 +63,43 @@ namespace SolVe_Desktop
         {
             // Linked to the application-wide token, so cancelling the application also ends this
             // retry loop.
-            CancellationTokenSource cts =
-                CancellationTokenSource.CreateLinkedTokenSource(MainWindow.ApplicationCancellationTokenSource.Token);
-            CancellationToken token = cts.Token;
-
-            if (!_tempFolder.Exists)
+            using (CancellationTokenSource cts =
+                CancellationTokenSource.CreateLinkedTokenSource(MainWindow.ApplicationCancellationTokenSource.Token))
             {
-                _tempFolder.Create();
-            }
+                CancellationToken token = cts.Token;
 
-            // An exception or a retryable failure starts the next attempt at once, with no pause
-            // between attempts.
-            while (!token.IsCancellationRequested)
-            {
-                try
+                if (!_tempFolder.Exists)
                 {
-                    SecureConnection.DownloadResult result = await Task.Run(() =>
-                        _secureConnection.DownloadToFileAsync(_url.AbsoluteUri, _targetLocation, token, true,
-                            _remoteSize), token);
-                    if (result.Success)
-                    {
-                        return true;
-                    }
-                    else if (!result.Success && !result.Retryable)//Dont retry when its not retriable, do NOT want to overload the network
-                    {
-                        return false;
-                    }
+                    _tempFolder.Create();
                 }
-                catch (Exception)
+
+                // An exception or a retryable failure starts the next attempt after a pause.
+                while (!token.IsCancellationRequested)
                 {
-                    // Ignored
+                    try
+                    {
+                        SecureConnection.DownloadResult result = await Task.Run(() =>
+                            _secureConnection.DownloadToFileAsync(_url.AbsoluteUri, _targetLocation, token, true,
+                                _remoteSize), token);
+                        if (result.Success)
+                        {
+                            return true;
+                        }
+                        else if (!result.Success && !result.Retryable)//Dont retry when its not retriable, do NOT want to overload the network
+                        {
+                            return false;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // Ignored
+                    }
+                    // Cancellation ends the pause without throwing, and then the loop.
+                    await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(5), token));
                 }
+                // Reached only after cancellation.
+                return false;
             }
-            // Reached only after cancellation.
-            return false;
         }
     }
 }
