@@ -11,10 +11,10 @@ namespace ApplicationVersionInformation {
         private DateTime _releaseDate;
 
         public bool IsNewer(SolVeDesktopVersionInformation availableVersion) {
-            // An offered version with fewer than four parts counts as newer without comparing, so
-            // an unparsable offered version string (stored as an empty array) always reports an
-            // update.
-            if (availableVersion._versionNumberArray.Count() < 4) {return true;}
+            // An offered or own version with fewer than four parts counts as newer without
+            // comparing, so an unparsable version string (stored as an empty array) always reports
+            // an update.
+            if (availableVersion._versionNumberArray.Count() < 4 || _versionNumberArray.Count() < 4) {return true;}
             // Parts are compared left to right and the first differing part decides; equal
             // versions return false.
             for (var i = 0; i < 4; i++) {
@@ -26,6 +26,8 @@ namespace ApplicationVersionInformation {
 
         public string VersionNumber {
             get {
+                // An unparsable version reads as empty, which reads back as unparsable again.
+                if (_versionNumberArray.Length < 4) {return string.Empty;}
                 return _versionNumberArray[0] + "." +
                        _versionNumberArray[1] + "." +
                        _versionNumberArray[2] + "." +
@@ -34,7 +36,7 @@ namespace ApplicationVersionInformation {
             set {
                 var temporaryStringArray = value.Split('.');
                 var temporaryIntList = new List<int>();
-                if (temporaryStringArray.Length == 4) {
+                if (temporaryStringArray.Length == 4 && temporaryStringArray.All(part => int.TryParse(part, out _))) {
                     temporaryIntList.AddRange(temporaryStringArray.Select(int.Parse));
                 }
                 _versionNumberArray = temporaryIntList.ToArray();
