@@ -30,7 +30,8 @@ namespace SolVeML
                 }
                 else if (node.Name.ToLower().StartsWith("required"))
                 {
-                    @required = System.Convert.ToBoolean(GetSafeLabel(node));
+                    // An empty value means not required, as Convert.ToBoolean would throw on it.
+                    @required = string.Equals(GetSafeLabel(node).Trim(), bool.TrueString, System.StringComparison.OrdinalIgnoreCase);
                 }
                 else if (node.Name.ToLower().StartsWith("notes"))
                 {

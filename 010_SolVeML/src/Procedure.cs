@@ -986,7 +986,9 @@ namespace SolVeML
 						// after it can set selectedbyrule back to true.
 						if (foundsomethingselected == false)
 						{
+							// Like a failed plain term, this holds for the whole check.
 							selectedbyrule = false;
+							hadrequirements = false;
 						}
 					}
 					else
@@ -1076,7 +1078,9 @@ namespace SolVeML
 						}
 						if (foundsomethingselected == false)
 						{
+							// Like a failed plain term, this holds for the whole check.
 							selectedbyrule = false;
+							hadrequirements = false;
 						}
 					}
 					else
@@ -1171,7 +1175,9 @@ namespace SolVeML
 						}
 						if (foundsomethingselected == false)
 						{
+							// Like a failed plain term, this holds for the whole check.
 							selectedbyrule = false;
+							hadrequirements = false;
 						}
 					}
 					else
@@ -1261,7 +1267,9 @@ namespace SolVeML
 						}
 						if (foundsomethingselected == false)
 						{
+							// Like a failed plain term, this holds for the whole check.
 							selectedbyrule = false;
+							hadrequirements = false;
 						}
 					}
 					else
@@ -1355,7 +1363,9 @@ namespace SolVeML
 						}
 						if (foundsomethingselected == false)
 						{
+							// Like a failed plain term, this holds for the whole check.
 							selectedbyrule = false;
+							hadrequirements = false;
 						}
 					}
 					else
@@ -1840,10 +1850,11 @@ namespace SolVeML
 								}
 								else if (thisruleaction.Type == "advice" && desktopRule.Description != null)
 								{
-									// body is declared outside both loops, so bullets from earlier
-									// advice rules are still present when a later rule writes its
-									// own. Every entry in Actions is cast to RuleAction here.
-									foreach (RuleAction additionalBody in desktopRule.Actions)
+									// Each rule's carrier text holds its own bullets, one for each
+									// RuleAction; other actions, such as sending to the engine,
+									// have no text of their own.
+									body = string.Empty;
+									foreach (RuleAction additionalBody in desktopRule.Actions.OfType<RuleAction>())
 									{
 										body = body + "• " + additionalBody.Description.Trim() + Environment.NewLine;
 									}
@@ -2073,17 +2084,15 @@ namespace SolVeML
 		{
 			foreach (Radio r in AllRadios)
 			{
-				// Because && binds tighter than ||, this reads as (ProductPartition <
-				// SecurityPartition) || (above max && max != 0 && !SupermanMode). So a product
-				// below the minimum partition always lands in this branch, even in SupermanMode. A
-				// MaxSecurityPartition of 0 means there is no upper bound.
-				if (ProductPartition < r.SecurityPartition || ProductPartition > r.MaxSecurityPartition && r.MaxSecurityPartition != 0 && !SupermanMode)
+				// SupermanMode applies to both the minimum test and the maximum test, as in the
+				// panel check below. A MaxSecurityPartition of 0 means there is no upper bound.
+				if ((ProductPartition < r.SecurityPartition || ProductPartition > r.MaxSecurityPartition && r.MaxSecurityPartition != 0) && !SupermanMode)
 				{
 					r.IsEnabled = false;
 					r.IsChecked = false;
 					r.Visibility = System.Windows.Visibility.Collapsed;
 				}
-				else if (ProductPartition < r.SecurityPartition || ProductPartition > r.MaxSecurityPartition && r.MaxSecurityPartition != 0 && SupermanMode)
+				else if ((ProductPartition < r.SecurityPartition || ProductPartition > r.MaxSecurityPartition && r.MaxSecurityPartition != 0) && SupermanMode)
 				{
 					r.FontStyle = System.Windows.FontStyles.Italic;
 					r.FontWeight = System.Windows.FontWeights.ExtraLight;
@@ -2104,13 +2113,13 @@ namespace SolVeML
 			}
 			foreach (Checkbox c in AllCheckboxes)
 			{
-				if (ProductPartition < c.SecurityPartition || ProductPartition > c.MaxSecurityPartition && c.MaxSecurityPartition != 0 && !SupermanMode)
+				if ((ProductPartition < c.SecurityPartition || ProductPartition > c.MaxSecurityPartition && c.MaxSecurityPartition != 0) && !SupermanMode)
 				{
 					c.IsEnabled = false;
 					c.IsChecked = false;
 					c.Visibility = System.Windows.Visibility.Collapsed;
 				}
-				else if (ProductPartition < c.SecurityPartition || ProductPartition > c.MaxSecurityPartition && c.MaxSecurityPartition != 0 && SupermanMode)
+				else if ((ProductPartition < c.SecurityPartition || ProductPartition > c.MaxSecurityPartition && c.MaxSecurityPartition != 0) && SupermanMode)
 				{
 					c.FontStyle = System.Windows.FontStyles.Italic;
 					c.FontWeight = System.Windows.FontWeights.ExtraLight;
@@ -2131,12 +2140,12 @@ namespace SolVeML
 			}
 			foreach (Link l in AllLinks)
 			{
-				if (ProductPartition < l.SecurityPartition || ProductPartition > l.MaxSecurityPartition && l.MaxSecurityPartition != 0 && !SupermanMode)
+				if ((ProductPartition < l.SecurityPartition || ProductPartition > l.MaxSecurityPartition && l.MaxSecurityPartition != 0) && !SupermanMode)
 				{
 					l.IsEnabled = false;
 					l.Visibility = System.Windows.Visibility.Collapsed;
 				}
-				else if (ProductPartition < l.SecurityPartition || ProductPartition > l.MaxSecurityPartition && l.MaxSecurityPartition != 0 && SupermanMode)
+				else if ((ProductPartition < l.SecurityPartition || ProductPartition > l.MaxSecurityPartition && l.MaxSecurityPartition != 0) && SupermanMode)
 				{
 					l.FontWeight = System.Windows.FontWeights.ExtraLight;
 					l.ToolTip = "This link has a maxsecurity of " + l.MaxSecurityPartition.ToString();
@@ -2164,8 +2173,8 @@ namespace SolVeML
 			}
 			foreach (Panel p in AllPanels)
 			{
-				// Unlike the radio, checkbox and link checks above, the parentheses here make
-				// SupermanMode apply to both the minimum test and the maximum test.
+				// As in the radio, checkbox and link checks above, SupermanMode applies to both
+				// the minimum test and the maximum test.
 				if ((ProductPartition < p.SecurityPartition || ProductPartition > p.MaxSecurityPartition && p.MaxSecurityPartition != 0) && !SupermanMode)
 				{
 					p.Filename = null;
@@ -2497,7 +2506,6 @@ namespace SolVeML
 		{
 			string returntext = null;
 
-			int kbsDisplayedCount = 0;
 			foreach (string advicerule in AdviceRules)
 			{
 				foreach (DesktopRule drule in AllDesktopRules)
@@ -2506,16 +2514,16 @@ namespace SolVeML
 					{
 						foreach (object actiontype in drule.Actions)
 						{
-							// The counter counts every action, including non-RuleAction entries,
-							// and is compared with the number of rule IDs. For example, two rules
-							// with one action each get a newline after the first entry only.
-							kbsDisplayedCount++;
 							if (actiontype.GetType() != typeof(RuleAction))//no point in trying to insert it into the table if it's not the type we're looking for
 							{
 							}
 							else
 							{
 								RuleAction thisruleaction = (RuleAction)actiontype;
+								if (returntext != null)
+								{//a break between entries, none after the last one
+									returntext += Environment.NewLine;
+								}
 								if (thisruleaction.Type == "advice" && thisruleaction.KBsolutionId != null && drule.Description != null)
 								{
 									returntext = returntext + "• KB " + thisruleaction.KBsolutionId + ": " + drule.Description.Trim() + Environment.NewLine + thisruleaction.Description.Trim();
@@ -2527,10 +2535,6 @@ namespace SolVeML
 								else
 								{
 									returntext = returntext + "• " + thisruleaction.Description.Trim();
-								}
-								if (kbsDisplayedCount != AdviceRules.Count)
-								{//add a break for all but the last one
-									returntext += Environment.NewLine;
 								}
 							}
 						}

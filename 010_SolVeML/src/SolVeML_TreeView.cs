@@ -141,8 +141,11 @@ namespace SolVeML
             }
             else if (inXmlNode.GetType() == typeof(System.Xml.XmlText))
             {
+                // Name keeps the escaped markup; Text is the decoded value that GetSafeLabel reads.
+                // Tag marks the node as text, so GenerateClass never takes it for an element.
                 inTreeNode.Name = inXmlNode.OuterXml;
-                inTreeNode.Text = inXmlNode.OuterXml;
+                inTreeNode.Text = inXmlNode.Value;
+                inTreeNode.Tag = inXmlNode;
             }
             else
             {
@@ -180,6 +183,11 @@ namespace SolVeML
             while (ie.MoveNext())
             {
                 TreeNode ctn = (TreeNode)ie.Current;
+                // A text leaf is an element's value, never an element of its own.
+                if (ctn.Tag is System.Xml.XmlText)
+                {
+                    continue;
+                }
 
                 // Branches match by prefix of Name, which includes the attributes. An element is
                 // therefore handled by the first branch whose word its name begins with, so the
@@ -898,9 +906,8 @@ namespace SolVeML
                         {
                             if (child.Name.StartsWith("tooltip"))
                             {
-                                // Each tooltip child adds the first "tooltip" child's value,
-                                // looked up by key, rather than its own.
-                                _question.AddToolTip(GetSafeLabel(ctn.Nodes["tooltip"]));
+                                // Each tooltip child adds its own value.
+                                _question.AddToolTip(GetSafeLabel(child));
                             }
                             else
                             {

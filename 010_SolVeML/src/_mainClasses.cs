@@ -321,11 +321,11 @@ namespace SolVeML
                 case PanelType.htmlbox:
                     TreeNode n = htmlNode.Nodes["content"].FirstNode;
                     XmlDocument d = new XmlDocument();
-                    // The node text holds escaped markup. Wrapping it in a root and taking
+                    // The node name holds escaped markup. Wrapping it in a root and taking
                     // InnerText decodes it back into HTML, and the root allows several top-level
                     // elements. ApplyStyleSheet parses the result again as XML, so the HTML must
                     // be well-formed or LoadXml throws.
-                    d.LoadXml("<root>" + n.Text + "</root>");
+                    d.LoadXml("<root>" + n.Name + "</root>");
                     rawHTML = ApplyStyleSheet(d.InnerText);
                     break;
                 case PanelType.inlinemarkdown:
@@ -375,17 +375,17 @@ namespace SolVeML
         /// </summary>
         private string ProcessNode(XmlElement xmlElement)
         {
-            // An element with no children comes out self-closing and without its attributes. For
-            // example, an empty anchor becomes "<a/>".
+            // An element with no children comes out self-closing with its attributes. For
+            // example, an image stays '<img src="a.png" />'.
             if (xmlElement.ChildNodes.Count == 0)
-                return "<" + xmlElement.Name + "/>";
+                return xmlElement.OuterXml;
 
             var retStr = "";
 
             var attStr = " ";
             foreach (XmlAttribute attrib in xmlElement.Attributes)
             {
-                attStr = attStr + attrib.Name + "=\"" + attrib.Value + "\" ";
+                attStr = attStr + attrib.Name + "=\"" + System.Net.WebUtility.HtmlEncode(attrib.Value) + "\" ";
             }
             var openTag = "<" + xmlElement.Name + attStr + ">";
             var closeTag = "</" + xmlElement.Name + ">";
@@ -414,7 +414,7 @@ namespace SolVeML
                 else if (child.GetType() == typeof(XmlText))
                 {
                     var xmlText = (XmlText)child;
-                    retStr += xmlText.Value;
+                    retStr += System.Net.WebUtility.HtmlEncode(xmlText.Value);
                 }
             }
 
@@ -443,8 +443,15 @@ namespace SolVeML
         // I've left this here as the browser is still used in MHT rendering
         void browser_Navigating(object sender, NavigatingCancelEventArgs e)
         {
-            // The in-control navigation is cancelled and the address is handed to the default
-            // shell handler.
+            // The panel's own content loads in place: content set from a string has no address,
+            // and an .mht file is navigated to by its own path.
+            if (e.Uri == null || (Filename != null && e.Uri.IsFile &&
+                string.Equals(e.Uri.LocalPath, new FileInfo(Filename).FullName, StringComparison.OrdinalIgnoreCase)))
+            {
+                return;
+            }
+            // Any other in-control navigation is cancelled and the address is handed to the
+            // default shell handler.
             e.Cancel = true;
             Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
         }
@@ -895,8 +902,7 @@ namespace SolVeML
 
         public void AddToolTip(String tip)
         {
-            var NewTip = new System.Windows.Forms.ToolTip();
-            ToolTip = NewTip;
+            ToolTip = tip;
             Tooltip = tip;
         }
 

@@ -1347,11 +1347,12 @@ namespace SolVeML
 
         public void AddDocumentsAssociatedWithForm()
         {
-            // Adds run only on first load or after a Reset removed the form's items, which keeps
-            // each item on the procedure at most once.
+            // Adds run only on first load or after a Reset removed the form's items, and clear
+            // that flag again, which keeps each item on the procedure at most once.
             if (FormDocsWereRemoved || FirstTimeLoad)
             {
                 ParentProcedure.Docs.AddRange(docs);
+                FormDocsWereRemoved = false;
             }
         }
 
@@ -1360,6 +1361,7 @@ namespace SolVeML
             if (FormMediaWereRemoved || FirstTimeLoad)
             {
                 ParentProcedure.MediaList.AddRange(MediaList);
+                FormMediaWereRemoved = false;
             }
         }
 
@@ -1368,6 +1370,7 @@ namespace SolVeML
             if (FormBookmarksWereRemoved || FirstTimeLoad)
             {
                 ParentProcedure.Bookmarks.AddRange(bookmarks);
+                FormBookmarksWereRemoved = false;
             }
         }
 
