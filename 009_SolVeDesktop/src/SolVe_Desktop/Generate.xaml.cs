@@ -56,8 +56,8 @@ namespace SolVe_Desktop
       // Item 0 is the title and item 1 is the blank line, so item 2 is the first selection. This
       // relies on Selections() yielding at least one line.
       outputFilename = SelectionsListBox.Items.GetItemAt(2).ToString();
-      // Each character that is not allowed in a file name becomes a dash, so "A:B/C" turns into
-      // "A-B-C" and "a:/b" into "a--b".
+      // Each character that is not allowed in a file name becomes a dash, in the selection here
+      // and in the title below, so "A:B/C" turns into "A-B-C" and "a:/b" into "a--b".
       string[] items = outputFilename.Split(charsToTrim);
       outputFilename =   string.Join("-",items);
       // Takes the first suffix from 1 to 499 whose file does not exist yet, for example
@@ -65,7 +65,7 @@ namespace SolVe_Desktop
       // which already exists.
       for (int i = 1; i < 500; i++)
       {
-        string tempFilename = MainWindow.SelectedPackage.name + "_" + string.Join("-", MainWindow.SelectedProcedure.Title.Split(charsToTrim)) + "-" + outputFilename
+        string tempFilename = MainWindow.SelectedPackage.name + "_" + string.Join("-", (MainWindow.SelectedProcedure.Title ?? string.Empty).Split(charsToTrim)) + "-" + outputFilename
                               + "-" + i + OutputExtension();
 
         _outputFilePath = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
