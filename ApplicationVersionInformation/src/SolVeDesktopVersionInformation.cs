@@ -56,13 +56,13 @@ namespace ApplicationVersionInformation {
         }
 
 
-        public void WriteToDisk(FileInfo f) {
+        public void WriteToDisk(FileInfo file) {
 
             // XmlSerializer writes the public read-write properties, so VersionNumber is saved in
             // its dotted string form.
-            var x = new XmlSerializer(typeof(SolVeDesktopVersionInformation));
-            using (var writer = new StreamWriter(f.FullName)) {
-                x.Serialize(writer, this);
+            var serializer = new XmlSerializer(typeof(SolVeDesktopVersionInformation));
+            using (var writer = new StreamWriter(file.FullName)) {
+                serializer.Serialize(writer, this);
             }
         }
 
