@@ -91,13 +91,13 @@ namespace Content_Inventory {
         public bool WriteInventoryToDisk(FileInfo targetPath) {
             // Any exception from serializing or writing is reported only as false.
             try {
-                XmlSerializer SerializerObj = new XmlSerializer(typeof(ContentInventory));
+                XmlSerializer serializer = new XmlSerializer(typeof(ContentInventory));
 
                 // Serialize into a memory buffer, then write the buffer to the file
                 MemoryStream buffer = new MemoryStream();
                 // Serializing into memory first means a failed serialization leaves the target
                 // file untouched.
-                SerializerObj.Serialize(buffer, this);
+                serializer.Serialize(buffer, this);
 
                 File.WriteAllBytes(targetPath.FullName, buffer.ToArray());
                 return true;
@@ -112,9 +112,9 @@ namespace Content_Inventory {
         /// </summary>
         public static ContentInventory ReadInventoryFromDisk(FileInfo sourcePath) {
             try {
-                using (StreamReader r = new StreamReader(sourcePath.FullName)) {
+                using (StreamReader reader = new StreamReader(sourcePath.FullName)) {
                     XmlSerializer deserializer = new XmlSerializer(typeof(ContentInventory));
-                    return (ContentInventory)deserializer.Deserialize(r);
+                    return (ContentInventory)deserializer.Deserialize(reader);
                 }
 
             }
