@@ -204,11 +204,11 @@ namespace FeedbackPacketTypes
             Name = name;
             ValueList = new List<Object>();
         }
-        public void AddValue(Object v)
+        public void AddValue(Object value)
         {
             if (this.ValueList != null)
             {
-                this.ValueList.Add(v);
+                this.ValueList.Add(value);
             }
         }
     }
@@ -240,14 +240,14 @@ namespace FeedbackPacketTypes
             Files = new List<FileAttachment>();
         }
 
-        public void AddFileToCollection(FileInfo f, string type)
+        public void AddFileToCollection(FileInfo file, string type)
         {
-            Files.Add(new FileAttachment(f, type));
+            Files.Add(new FileAttachment(file, type));
         }
 
-        public void AddFileToCollection(FileInfo f, string type, bool sendToEngine)
+        public void AddFileToCollection(FileInfo file, string type, bool sendToEngine)
         {
-            Files.Add(new FileAttachment(f, type, sendToEngine));
+            Files.Add(new FileAttachment(file, type, sendToEngine));
         }
     }
     /// <summary>
@@ -299,20 +299,20 @@ namespace FeedbackPacketTypes
 
         }
 
-        public FileAttachment(FileInfo f, string t)
+        public FileAttachment(FileInfo file, string type)
         {
-            FileName = f.Name;
-            FileType = t;
+            FileName = file.Name;
+            FileType = type;
             SendToEngine = false;
-            Contents = File.ReadAllBytes(f.FullName);
+            Contents = File.ReadAllBytes(file.FullName);
         }
 
-        public FileAttachment(FileInfo f, string t, bool ste)
+        public FileAttachment(FileInfo file, string type, bool sendToEngine)
         {
-            FileName = f.Name;
-            FileType = t;
-            SendToEngine = ste;
-            Contents = File.ReadAllBytes(f.FullName);
+            FileName = file.Name;
+            FileType = type;
+            SendToEngine = sendToEngine;
+            Contents = File.ReadAllBytes(file.FullName);
         }
     }
     /// <summary>
@@ -409,10 +409,10 @@ namespace FeedbackPacketTypes
             InstalleddotNetVersions.AddRange(GetVersionFromRegistry());
             InstalleddotNetVersions.AddRange(Get45or451FromRegistry());
             // Get rid of dupes before sorting using a Set
-            var BeLazy = new HashSet<string>();
-            BeLazy.UnionWith(InstalleddotNetVersions);
+            var uniqueVersions = new HashSet<string>();
+            uniqueVersions.UnionWith(InstalleddotNetVersions);
             InstalleddotNetVersions.Clear();
-            InstalleddotNetVersions.AddRange(BeLazy);
+            InstalleddotNetVersions.AddRange(uniqueVersions);
             InstalleddotNetVersions.Sort();
 
             WindowsVersion = GetWindowsVersion();
