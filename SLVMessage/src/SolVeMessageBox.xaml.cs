@@ -37,7 +37,7 @@ namespace SLVMessage
         [DllImport("user32.dll")]
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
 
-        private void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        private void SolVeMessageBox_Loaded(object sender, RoutedEventArgs e)
         {
             IntPtr hwnd = new WindowInteropHelper(this).Handle;
             int style = GetWindowLong(hwnd, GWL_STYLE);
@@ -56,7 +56,7 @@ namespace SLVMessage
         public SolVeMessageBox(string messageText)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             DataContext = this;
         }
@@ -64,7 +64,7 @@ namespace SLVMessage
         public SolVeMessageBox(string messageText, string url)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             URL = url;
             DataContext = this;
@@ -73,7 +73,7 @@ namespace SLVMessage
         public SolVeMessageBox(string messageText, SolVeMessageBoxResult result)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             Result = result;
             DataContext = this;
@@ -82,7 +82,7 @@ namespace SLVMessage
         public SolVeMessageBox(string messageText, string url, SolVeMessageBoxImage admonition)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             URLText = url;
             DataContext = this;
@@ -92,7 +92,7 @@ namespace SLVMessage
         public SolVeMessageBox(string messageText, string messageTitle, SolVeMessageBoxButton button, SolVeMessageBoxImage admonition, string urlText = null, string url = null)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             MessageTitle = messageTitle;
 
@@ -264,13 +264,13 @@ namespace SLVMessage
             qrCodeData.Dispose();
             qrCode.Dispose();
         }
-        public static Image QRimage(Bitmap qrCodeImage, double W, double H)
+        public static Image QRimage(Bitmap qrCodeImage, double width, double height)
         {
             Image qrImage = new Image
             {
                 Source = BitmapToImageSource(qrCodeImage),
-                Width = W,
-                Height = H,
+                Width = width,
+                Height = height,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch
             };
@@ -284,7 +284,7 @@ namespace SLVMessage
         public SolVeMessageBox(string url, string messageText, SolVeMessageBoxImage admonition = SolVeMessageBoxImage.Caution, SolVeMessageBoxButton button = SolVeMessageBoxButton.Acknowledge)
         {
             InitializeComponent();
-            this.Loaded += new RoutedEventHandler(MainWindow_Loaded);
+            this.Loaded += new RoutedEventHandler(SolVeMessageBox_Loaded);
             MessageText = messageText;
             URL = url;
             Admonition = admonition;
@@ -310,36 +310,36 @@ namespace SLVMessage
         /// </summary>
         private void SetIcon(SolVeMessageBoxImage admonition)
         {
-            string tempFile = string.Empty;
+            string imagePath = string.Empty;
 
             switch (admonition)
             {
                 case SolVeMessageBoxImage.Information:
                     {
-                        tempFile = "Resources/alert-info-cir-blue-64px.jpg";
+                        imagePath = "Resources/alert-info-cir-blue-64px.jpg";
                         Title = "SolVe Desktop Information";
                         break;
                     }
                 case SolVeMessageBoxImage.Warning:
                     {
-                        tempFile = "Resources/alert-error-blue-64px.jpg";
+                        imagePath = "Resources/alert-error-blue-64px.jpg";
                         Title = "SolVe Desktop Warning";
                         break;
                     }
                 case SolVeMessageBoxImage.Caution:
                     {
-                        tempFile = "Resources/alert-notice-blue-64px.jpg";
+                        imagePath = "Resources/alert-notice-blue-64px.jpg";
                         Title = "SolVe Desktop Caution";
                         break;
                     }
                 case SolVeMessageBoxImage.None:
                     {
-                        tempFile = "Resources/alert-info-cir-blue-64px.jpg";
+                        imagePath = "Resources/alert-info-cir-blue-64px.jpg";
                         break;
                     }
                 case SolVeMessageBoxImage.Stop:
                     {
-                        tempFile = "Resources/stop-blue-64px-140x100.png";
+                        imagePath = "Resources/stop-blue-64px-140x100.png";
                         Title = "SolVe Desktop Warning";
                         break;
                     }
@@ -349,7 +349,7 @@ namespace SLVMessage
                         return;
                     }
             }
-            AdmonitionImage.Source = new BitmapImage(new Uri(tempFile, UriKind.Relative));
+            AdmonitionImage.Source = new BitmapImage(new Uri(imagePath, UriKind.Relative));
         }
 
         /// <summary>
@@ -379,7 +379,7 @@ namespace SLVMessage
                 return customMessageBox.Result;
             });
         }
-        public static SolVeMessageBoxResult Show(string messageText, string meesageTitle, SolVeMessageBoxButton button, SolVeMessageBoxImage admonition)
+        public static SolVeMessageBoxResult Show(string messageText, string messageTitle, SolVeMessageBoxButton button, SolVeMessageBoxImage admonition)
         {
             // Without a WPF Application, for example in a console host, the message is written to
             // stdout and None is returned. None means no choice was made.
@@ -388,7 +388,7 @@ namespace SLVMessage
                 // Standard UI-mode
                 return System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    SolVeMessageBox customMessageBox = new SolVeMessageBox(messageText, meesageTitle, button, admonition);
+                    SolVeMessageBox customMessageBox = new SolVeMessageBox(messageText, messageTitle, button, admonition);
                     customMessageBox.Activate();
                     customMessageBox.ShowDialog();
                     return customMessageBox.Result;
@@ -397,7 +397,7 @@ namespace SLVMessage
             else
             {
                 // Fallback for headless mode
-                Console.WriteLine($"[Console] {meesageTitle}: {messageText}");
+                Console.WriteLine($"[Console] {messageTitle}: {messageText}");
                 return SolVeMessageBoxResult.None;
             }
         }
