@@ -103,13 +103,13 @@ namespace SolVe_Product_Package
         public int SecurityPartition
         {
             get { return _securityPartition; }
-            set { _securityPartition = Convert.ToInt32(value); }
+            set { _securityPartition = value; }
         }
 
         public int MaxSecurityPartition
         {
             get { return _maxSecurityPartition; }
-            set { _maxSecurityPartition = Convert.ToInt32(value); }
+            set { _maxSecurityPartition = value; }
         }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace SolVe_Product_Package
                     // A web link has no folder to open
                     if (Uri.TryCreate(Hyperlink, UriKind.Absolute, out Uri link) && link.IsFile)
                     {
-                        FileInfo archivo = new FileInfo(link.LocalPath);
-                        Process.Start(new ProcessStartInfo(archivo.DirectoryName) { UseShellExecute = true });
+                        FileInfo linkedFile = new FileInfo(link.LocalPath);
+                        Process.Start(new ProcessStartInfo(linkedFile.DirectoryName) { UseShellExecute = true });
                     }
                     return;
                 }

@@ -229,7 +229,7 @@ namespace SolVe_Product_Package
             // returns a linear list of SolveMenuGroups which contain the menu description excluding procedure groups
             packageFolder = PackageFolder;
             _activePartition = ActivePartition;
-            SolveMenuGroup TemporaryItemGroup = null;
+            SolveMenuGroup openGroup = null;
             SolveMenuGroup MenuTree = new SolveMenuGroup("root");
             while (xmlReader.Read())
             {
@@ -237,18 +237,18 @@ namespace SolVe_Product_Package
                 {
                     if (xmlReader.Name == "Item")
                     {
-                        SolveMenuItem tempItem = new SolveMenuItem("Item", packageFolder);
+                        SolveMenuItem item = new SolveMenuItem("Item", packageFolder);
                         //  read attributes
                         int attributeCount = xmlReader.AttributeCount;
                         for (int attributeIndex = 0; attributeIndex < attributeCount; attributeIndex++)
                         {
                             xmlReader.MoveToAttribute(attributeIndex);
-                            tempItem.AssignAttribute(xmlReader.Name, xmlReader.Value);
+                            item.AssignAttribute(xmlReader.Name, xmlReader.Value);
                         }
-                        if (TemporaryItemGroup != null)
-                            TemporaryItemGroup.Items.Add(tempItem);
+                        if (openGroup != null)
+                            openGroup.Items.Add(item);
                         else
-                            MenuTree.Items.Add(tempItem);
+                            MenuTree.Items.Add(item);
                     }
                     else if (xmlReader.Name == "ItemGroup")
                     {
@@ -256,7 +256,7 @@ namespace SolVe_Product_Package
                         // the tree, so it is dropped together with its attributes.
                         SolveMenuGroup ItemGroup = new SolveMenuGroup("ItemGroup");
                         //  found group tag: is it self-closing?
-                        bool itsEmpty = xmlReader.IsEmptyElement;
+                        bool isEmpty = xmlReader.IsEmptyElement;
                         //  read attributes
                         int attributeCount = xmlReader.AttributeCount;
                         for (int attributeIndex = 0; attributeIndex < attributeCount; attributeIndex++)
@@ -264,33 +264,33 @@ namespace SolVe_Product_Package
                             xmlReader.MoveToAttribute(attributeIndex);
                             ItemGroup.AssignAttribute(xmlReader.Name, xmlReader.Value);
                         }
-                        if (!itsEmpty)
+                        if (!isEmpty)
                         { 
-                            if (TemporaryItemGroup == null)
+                            if (openGroup == null)
                             {
                                 MenuTree.Items.Add(ItemGroup);
-                                TemporaryItemGroup = ItemGroup;
+                                openGroup = ItemGroup;
                             }
                             else
                             {
-                                ItemGroup.Parent = TemporaryItemGroup;
-                                TemporaryItemGroup.Items.Add(ItemGroup);
-                                TemporaryItemGroup = ItemGroup;
+                                ItemGroup.Parent = openGroup;
+                                openGroup.Items.Add(ItemGroup);
+                                openGroup = ItemGroup;
                             }
                         }
                     }
                 }
-                else if (xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Name == "ItemGroup" && TemporaryItemGroup != null)
+                else if (xmlReader.NodeType == XmlNodeType.EndElement && xmlReader.Name == "ItemGroup" && openGroup != null)
                 {
                     // Each ItemGroup end tag returns to the enclosing group; at the outermost level
                     // Parent is null, so later siblings go back under root.
-                    TemporaryItemGroup = TemporaryItemGroup.Parent;
+                    openGroup = openGroup.Parent;
                 }
                 else if (xmlReader.NodeType == XmlNodeType.Text)
                 {
                     // Text directly inside an ItemGroup is stored as a string item. Text outside
                     // any group goes under root.
-                    (TemporaryItemGroup ?? MenuTree).Items.Add(xmlReader.Value);
+                    (openGroup ?? MenuTree).Items.Add(xmlReader.Value);
                 }
             }
             return PruneTree(MenuTree, _activePartition);
@@ -300,52 +300,52 @@ namespace SolVe_Product_Package
         /// Returns a copy of the group that holds only what the active partition may see, or null
         /// when the group itself is restricted. A SecurityPartition of 0 means no restriction.
         /// </summary>
-        private SolveMenuGroup PruneTree(SolveMenuGroup SolveMenu, int _activePartition)
+        private SolveMenuGroup PruneTree(SolveMenuGroup menuGroup, int activePartition)
         {
-            SolveMenuGroup tempGroup = new SolveMenuGroup();
-            if ((SolveMenu.SecurityPartition > 0) && (SolveMenu.SecurityPartition > _activePartition))
+            SolveMenuGroup prunedGroup = new SolveMenuGroup();
+            if ((menuGroup.SecurityPartition > 0) && (menuGroup.SecurityPartition > activePartition))
             {
                 return null;
 
             }
             else
             {
-                tempGroup.IsExpanded = SolveMenu.IsExpanded;
-                tempGroup.Name = SolveMenu.Name;
+                prunedGroup.IsExpanded = menuGroup.IsExpanded;
+                prunedGroup.Name = menuGroup.Name;
                 // Parent still points into the unpruned tree, and MaxSecurityPartition is not
                 // copied.
-                tempGroup.Parent = SolveMenu.Parent;
-                tempGroup.SecurityPartition = SolveMenu.SecurityPartition;
-                tempGroup.Tooltip = SolveMenu.Tooltip;
+                prunedGroup.Parent = menuGroup.Parent;
+                prunedGroup.SecurityPartition = menuGroup.SecurityPartition;
+                prunedGroup.Tooltip = menuGroup.Tooltip;
             }
-            foreach (var items in SolveMenu.Items)
+            foreach (var entry in menuGroup.Items)
             {
                 // Exact type checks keep only SolveMenuItem and SolveMenuGroup entries, so string
                 // text items are dropped here.
-                if (items.GetType() == typeof(SolveMenuItem))
+                if (entry.GetType() == typeof(SolveMenuItem))
                 {
-                    SolveMenuItem item = (SolveMenuItem)items;
+                    SolveMenuItem item = (SolveMenuItem)entry;
                     // An item is kept when its SecurityPartition is at or below the active
                     // partition and its MaxSecurityPartition is either 0 or at or above the active
                     // one. For example, with active = 3: (2,0) is kept, (2,3) is kept, (2,5) is
                     // kept, (2,2) is dropped and (4,0) is dropped.
-                    if (item.SecurityPartition <= _activePartition && _activePartition <= item.MaxSecurityPartition)
-                        tempGroup.Items.Add(item);
-                    else if ((item.SecurityPartition <= _activePartition) && (item.MaxSecurityPartition == 0))
-                        tempGroup.Items.Add(item);
+                    if (item.SecurityPartition <= activePartition && activePartition <= item.MaxSecurityPartition)
+                        prunedGroup.Items.Add(item);
+                    else if ((item.SecurityPartition <= activePartition) && (item.MaxSecurityPartition == 0))
+                        prunedGroup.Items.Add(item);
                 }
-                else if (items.GetType() == typeof(SolveMenuGroup))
+                else if (entry.GetType() == typeof(SolveMenuGroup))
                 {
-                    SolveMenuGroup group = (SolveMenuGroup)items;
+                    SolveMenuGroup group = (SolveMenuGroup)entry;
                     // A child group is skipped when its SecurityPartition is above the active
                     // partition, so the null branch of PruneTree is not reached through this call.
-                    if (group.SecurityPartition <= _activePartition)
-                        tempGroup.Items.Add(PruneTree(group, _activePartition));
+                    if (group.SecurityPartition <= activePartition)
+                        prunedGroup.Items.Add(PruneTree(group, activePartition));
 
                 }
 
             }
-            return tempGroup;
+            return prunedGroup;
         }
 
 
