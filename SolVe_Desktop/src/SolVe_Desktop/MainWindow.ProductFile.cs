@@ -550,13 +550,11 @@ namespace SolVe_Desktop
                     foreach (ProductFile pf in listOfFilesToDownload)
                     {
                         if (pf.HashValue != hash) continue;
-                        // Each task captures its own file.
-                        ProductFile pf1 = pf;
                         // Replication runs on the thread pool alongside downloads. The copied
                         // length it returns counts toward bytesDownloaded.
-                        downloads.Add(Task<long>.Factory.StartNew(() => ReplicateFile(pf1, existingProductFiles,
+                        downloads.Add(Task<long>.Factory.StartNew(() => ReplicateFile(pf, existingProductFiles,
                             ProductName + ": Replicating file " +
-                            (listOfFilesToDownload.IndexOf(pf1) + 1) + " of ")));
+                            (listOfFilesToDownload.IndexOf(pf) + 1) + " of ")));
                     }
 
                     continue;
@@ -571,14 +569,11 @@ namespace SolVe_Desktop
                 //We only need a representative file to tell us the native size of the resources we're about to DL
                 long size = listOfFilesToDownload.First(p => p.HashValue == hash).SizeNative;
 
-                //We'll need to preserve the hash value here because Download works off the free variable and we need to reuse this scope
-                string hashCopy = hash;
-
                 // The URL is SolVeServerProducts + ProductName + "/" + hash. The temp file is also
                 // named by hash, so parallel downloads of different hashes do not collide.
                 downloads.Add(Task.Run(() => DownloadFilesWithRetriesAsync(
-                    MainWindow.SolVeServerProducts + ProductName + "/" + hashCopy,
-                    hashCopy, filesWithTheSameContent, size)));
+                    MainWindow.SolVeServerProducts + ProductName + "/" + hash,
+                    hash, filesWithTheSameContent, size)));
             }
 
             //This is a parallel event loop. We wait for a (running) task to complete, we take it out of the set, check if the whole set is done, then wait

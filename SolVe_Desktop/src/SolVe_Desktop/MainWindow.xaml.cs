@@ -662,23 +662,23 @@ namespace SolVe_Desktop
                 e.NavigationMode == NavigationMode.Back)
             {
                 //  remove forward UI entries that we don't want anymore
-                var p = (ActivityWizardPage) SolVeNavigationWindow.Content;
+                var page = (ActivityWizardPage) SolVeNavigationWindow.Content;
                 if (SolVeML.Procedure.GenHasUpdate)
                 {
-                    p.Genhasupdate = true;
+                    page.Genhasupdate = true;
                 }
-                p.ClearSelections();
+                page.ClearSelections();
                 SolVeNavigationWindow.RemoveBackEntry();
-                p.ParseAnyXmlDataFiles();
+                page.ParseAnyXmlDataFiles();
             }
             else if (SolVeNavigationWindow.Content != null &&
                      SolVeNavigationWindow.Content.GetType() == typeof(ActivityWizardPage) &&
                      e.NavigationMode == NavigationMode.New)
             {
-                var p = (ActivityWizardPage) SolVeNavigationWindow.Content;
+                var page = (ActivityWizardPage) SolVeNavigationWindow.Content;
                 // Metrics are sent when a terminating link starts a new navigation, and never in
                 // developer mode.
-                if (p.ParentProcedure.TerminatingLink && !DeveloperMode) SendMetrics(p.ParentProcedure);
+                if (page.ParentProcedure.TerminatingLink && !DeveloperMode) SendMetrics(page.ParentProcedure);
             }
             else if (DeveloperMode)
             {
@@ -689,7 +689,7 @@ namespace SolVe_Desktop
         /// <summary>
         /// Requires ActiveKeyChain, SelectedPackage and SelectedProcedure to be set.
         /// </summary>
-        private void SendMetrics(Procedure p)
+        private void SendMetrics(Procedure procedure)
         {
             // The ID is UserGUID followed by the 14 digits of the local time as yyyyMMddHHmmss in
             // reverse order: digits d1…d14 become d14…d1, so the seconds come first. Two packets
@@ -698,7 +698,7 @@ namespace SolVe_Desktop
             var feedbackID = ActiveKeyChain.UserGUID +
                              new string(DateTime.Now.ToString("yyyyMMddHHmmss").ToCharArray().Reverse().ToArray());
 
-            var feedback = BuildType1Packet(feedbackID, p);
+            var feedback = BuildType1Packet(feedbackID, procedure);
 
             var feedbackEnvelope = new SolVeFeedbackEnvelope
             {
@@ -792,7 +792,7 @@ namespace SolVe_Desktop
             // false. When several entries match, the last one decides.
             foreach (var key in ActiveKeyChain.ContentSpecificKeys)
             {
-                var p = new SolVeDesktopProduct
+                var product = new SolVeDesktopProduct
                 {
                     ProductName = key.ContentType,
                     keyIndex = key.KeyIndex,
@@ -801,14 +801,14 @@ namespace SolVe_Desktop
                 };
                 if (NewKeyChain != null && NewKeyChain.ContentSpecificKeys != null)
                 {
-                    foreach (var k in NewKeyChain.ContentSpecificKeys)
+                    foreach (var newKey in NewKeyChain.ContentSpecificKeys)
                     {
-                        if (k.ContentType == p.ProductName) p.UpToDate = k.KeyIndex == p.keyIndex;
+                        if (newKey.ContentType == product.ProductName) product.UpToDate = newKey.KeyIndex == product.keyIndex;
                     }
                     //There is no matching content, so leave it as is
                 }
 
-                feedback.UserInfo.InstalledProducts.Add(p);
+                feedback.UserInfo.InstalledProducts.Add(product);
             }
 
             var feedbackEnvelope = new SolVeFeedbackEnvelope
@@ -824,11 +824,11 @@ namespace SolVe_Desktop
         }
 
         /// <summary>
-        /// Selections come from SelectedProcedure, and the panel/control pair of p is appended when
-        /// p has a panel. The installed-product list follows the same up-to-date rule as
-        /// SendKBArticleMetrics.
+        /// Selections come from SelectedProcedure, and the panel/control pair of the procedure is
+        /// appended when it has a panel. The installed-product list follows the same up-to-date
+        /// rule as SendKBArticleMetrics.
         /// </summary>
-        private static Type1 BuildType1Packet(string feedbackID, Procedure p)
+        private static Type1 BuildType1Packet(string feedbackID, Procedure procedure)
         {
             var feedback = new Type1(feedbackID)
             {
@@ -841,15 +841,15 @@ namespace SolVe_Desktop
             };
 
             feedback.UserInfo.SolVeLog.AddRange(ActivityDetailedList);
-            feedback.EngagementDetails.ActiveSolVeML = p.ActiveSolVeMLFile.Name;
+            feedback.EngagementDetails.ActiveSolVeML = procedure.ActiveSolVeMLFile.Name;
             feedback.EngagementDetails.Product = SelectedPackage.name;
             feedback.EngagementDetails.ProductVersion = SelectedPackage.version;
-            feedback.EngagementDetails.SelectedProcedureTitle = p.Title;
+            feedback.EngagementDetails.SelectedProcedureTitle = procedure.Title;
             feedback.EngagementDetails.Selections = SelectedProcedure.TwoDimensionalSelections();
             //these selections are single-select radio buttons when selected
 
-            if (p.Panel != null)
-                feedback.EngagementDetails.Selections.Add(new List<string> {p.Panel, p.Control});
+            if (procedure.Panel != null)
+                feedback.EngagementDetails.Selections.Add(new List<string> {procedure.Panel, procedure.Control});
             //when a panel is done, it is clicked, adding panel data
 
             foreach (var key in ActiveKeyChain.ContentSpecificKeys)
@@ -863,10 +863,10 @@ namespace SolVe_Desktop
                 };
                 if (NewKeyChain != null && NewKeyChain.ContentSpecificKeys != null)
                 {
-                    foreach (var k in NewKeyChain.ContentSpecificKeys)
+                    foreach (var newKey in NewKeyChain.ContentSpecificKeys)
                     {
-                        if (k.ContentType == product.ProductName)
-                            product.UpToDate = k.KeyIndex == product.keyIndex;
+                        if (newKey.ContentType == product.ProductName)
+                            product.UpToDate = newKey.KeyIndex == product.keyIndex;
                     }
                     //There is no matching content, so leave it as is
                 }
@@ -881,27 +881,27 @@ namespace SolVe_Desktop
         /// On failure the envelope goes to the outbox, where the next successful authorization
         /// resends it.
         /// </summary>
-        private async Task QueueFeedbackForTransmissionAsync(SolVeFeedbackEnvelope sfe)
+        private async Task QueueFeedbackForTransmissionAsync(SolVeFeedbackEnvelope envelope)
         {
-            var success = await secureConnection.SendFeedbackAsync(FeedbackEndpoint, sfe);
+            var success = await secureConnection.SendFeedbackAsync(FeedbackEndpoint, envelope);
             if (success)
             {
                 // Integer division truncates: a 3000-byte message logs "2 kB", and anything under
                 // 1024 bytes logs "0 kB".
-                LogActivity($@"Feedback sent. ({sfe.Message.Length/1024} kB)");
+                LogActivity($@"Feedback sent. ({envelope.Message.Length/1024} kB)");
             }
             else
             {
                 LogActivity($@"Feedback unable to be sent.");
-                DumpToDisk(sfe);
+                DumpToDisk(envelope);
             }
         }
 
-        private static async Task SilentlyQueueFeedbackForTransmissionAsync(SolVeFeedbackEnvelope sfe)
+        private static async Task SilentlyQueueFeedbackForTransmissionAsync(SolVeFeedbackEnvelope envelope)
         {
-            var success = await secureConnection.SendFeedbackAsync(FeedbackEndpoint, sfe);
+            var success = await secureConnection.SendFeedbackAsync(FeedbackEndpoint, envelope);
             if (!success)
-                DumpToDisk(sfe);
+                DumpToDisk(envelope);
         }
 
         /// <summary>
@@ -909,15 +909,15 @@ namespace SolVe_Desktop
         /// file write is guarded. The name is MessageID plus ".sdu", which is the pattern
         /// SendStoredMetrics picks up.
         /// </summary>
-        private static void DumpToDisk(SolVeFeedbackEnvelope sfe)
+        private static void DumpToDisk(SolVeFeedbackEnvelope envelope)
         {
-            var serializer = new XmlSerializer(sfe.GetType());
+            var serializer = new XmlSerializer(envelope.GetType());
             using (var packet = new MemoryStream())
             {
-                serializer.Serialize(packet, sfe);
+                serializer.Serialize(packet, envelope);
                 try
                 {
-                    File.WriteAllBytes($@"{OutBoxFolder.FullName}\{sfe.MessageID}.sdu", packet.ToArray());
+                    File.WriteAllBytes($@"{OutBoxFolder.FullName}\{envelope.MessageID}.sdu", packet.ToArray());
                     LogActivity($@"Feedback stored for future transmission.");
                 }
                 catch
@@ -975,19 +975,19 @@ namespace SolVe_Desktop
             if (SolVeNavigationWindow.Content != null &&
                 SolVeNavigationWindow.Content.GetType() == typeof(ActivityWizardPage))
             {
-                var p = (ActivityWizardPage) SolVeNavigationWindow.Content;
+                var page = (ActivityWizardPage) SolVeNavigationWindow.Content;
                 if (SolVeNavigationWindow.CanGoForward)
                 {
-                    p.ClearSelections();
-                    p.ParseAnyXmlDataFiles();
-                    p.AddDocumentsAssociatedWithForm();
-                    p.AddMediaAssociatedWithForm();
-                    p.AddBookmarksAssociatedWithForm();
+                    page.ClearSelections();
+                    page.ParseAnyXmlDataFiles();
+                    page.AddDocumentsAssociatedWithForm();
+                    page.AddMediaAssociatedWithForm();
+                    page.AddBookmarksAssociatedWithForm();
                 }
-                else if (p.IsEndpoint() &&
+                else if (page.IsEndpoint() &&
                          !DeveloperMode) //don't send metrics from developer mode on terminating panels
                 {
-                    SendMetrics(p.ParentProcedure);
+                    SendMetrics(page.ParentProcedure);
                 }
             }
             else if (SolVeNavigationWindow.Content != null &&
@@ -1073,11 +1073,8 @@ namespace SolVe_Desktop
                             var dispatcher = target.Dispatcher;
                             if (dispatcher != null && !dispatcher.CheckAccess())
                             {
-                                // Copy for the closure, so the queued call uses this handler and
-                                // not the loop variable.
-                                var handlerCopy = handler;
                                 dispatcher.BeginInvoke(new Action(() =>
-                                    handlerCopy(this,
+                                    handler(this,
                                         new NotifyCollectionChangedEventArgs(
                                             NotifyCollectionChangedAction.Reset))),
                                     DispatcherPriority.DataBind);
@@ -1139,27 +1136,27 @@ namespace SolVe_Desktop
                 {
                     LogActivity("Cannot delete overview file");
                 }
-                var SuccessfulOverviewDownload = false;
+                var successfulOverviewDownload = false;
                 var retriesLeft = 5;
-                while (!SuccessfulOverviewDownload && retriesLeft > 0)
+                while (!successfulOverviewDownload && retriesLeft > 0)
                 {
                     retriesLeft--;
                     await Task.Run(() => Task.Delay(2000));
-                    SuccessfulOverviewDownload = (await secureConnection.DownloadToFileAsync(overviewUrl, overviewFile,
+                    successfulOverviewDownload = (await secureConnection.DownloadToFileAsync(overviewUrl, overviewFile,
                         ApplicationCancellationTokenSource.Token,
                         false, 10 * 1024)).Success;
-                    if (!SuccessfulOverviewDownload)
+                    if (!successfulOverviewDownload)
                         await Task.Run(() => Task.Delay(5000));
                 }
                 // When all attempts fail, PM keeps its previous menu, and the method still
                 // refreshes the product list and returns true. Only an exception makes it return
                 // false.
-                if (SuccessfulOverviewDownload)
+                if (successfulOverviewDownload)
                 {
-                    var x = new XmlSerializer(typeof(PartitionMenu));
+                    var serializer = new XmlSerializer(typeof(PartitionMenu));
                     using (var reader = new StreamReader($@"{SharedContent.FullName}\overview.xml"))
                     {
-                        PM = (PartitionMenu) x.Deserialize(reader);
+                        PM = (PartitionMenu) serializer.Deserialize(reader);
                     }
                 }
             }
@@ -2213,7 +2210,7 @@ namespace SolVe_Desktop
                 using (var webClient = new CustomWebclient())
                 {
                     webClient.CachePolicy = noCachePolicy;
-                    var x = new XmlSerializer(typeof(ApplicationVersionInformation.SolVeDesktopVersionInformation));
+                    var serializer = new XmlSerializer(typeof(ApplicationVersionInformation.SolVeDesktopVersionInformation));
                     var ms = new MemoryStream();
                     if (ActiveKeyChain.BasePartition == EmployeePartition)
                     {
@@ -2225,7 +2222,7 @@ namespace SolVe_Desktop
                     }
                     
                     buildInfo =
-                        (ApplicationVersionInformation.SolVeDesktopVersionInformation) x.Deserialize(ms);
+                        (ApplicationVersionInformation.SolVeDesktopVersionInformation) serializer.Deserialize(ms);
                 }
                 // Accepting an update ends the process right away. Non-employees get the installer
                 // opened by the shell. Employees get DesktopInCompanyPortalURL.
@@ -2649,12 +2646,12 @@ namespace SolVe_Desktop
 
             // Now create the shortcut on Startup
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("{72C24DD5-D70A-438B-8A42-98424B88AFB8}")));
-            var _shortcut = shell.CreateShortcut(System.IO.Path.Combine(shortcutPath, "Torritix Technologies SolVe Desktop.lnk"));
-            _shortcut.Description = "Torritix Technologies SolVe Desktop";
-            _shortcut.IconLocation = exePath;
-            _shortcut.TargetPath = exePath;
-            _shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(exePath);
-            _shortcut.Save();
+            var shortcut = shell.CreateShortcut(System.IO.Path.Combine(shortcutPath, "Torritix Technologies SolVe Desktop.lnk"));
+            shortcut.Description = "Torritix Technologies SolVe Desktop";
+            shortcut.IconLocation = exePath;
+            shortcut.TargetPath = exePath;
+            shortcut.WorkingDirectory = System.IO.Path.GetDirectoryName(exePath);
+            shortcut.Save();
 
             SolVeMessageBox.Show("SolVe Desktop will launch automatically the next time you log into Windows", "Automatic Startup Enabled", SolVeMessageBoxButton.OK, SolVeMessageBoxImage.Information);
         }
