@@ -46,7 +46,7 @@ namespace SolVe_Desktop
             // AdditionalInformationStack, so this call order sets the row order there.
             PopulateInfoStack();
             PopulateAuthorizationInformation();
-            PopulateProductEntitlementInformatio();
+            PopulateProductEntitlementInformation();
             PopulateOperatingSystemInformation();
             PopulateFeedbackWaitingInformation();
         }
@@ -61,7 +61,7 @@ namespace SolVe_Desktop
         /// <summary>
         /// this method needs to populate the entirety of the entitlement section
         /// </summary>
-        private void PopulateProductEntitlementInformatio()
+        private void PopulateProductEntitlementInformation()
         {
             // Developer mode shows a single placeholder row and lists no keys.
             if (!MainWindow.DeveloperMode)
@@ -199,43 +199,43 @@ namespace SolVe_Desktop
         {
 
             Grid grid = new Grid {Background = new SolidColorBrush( Colors.Transparent)};
-            ColumnDefinition item = new ColumnDefinition();
-            ColumnDefinition item2 = new ColumnDefinition();
-            item.Width = new GridLength(1, GridUnitType.Star);
-            item2.Width = new GridLength(2, GridUnitType.Star);
-            grid.ColumnDefinitions.Add(item);
-            grid.ColumnDefinitions.Add(item2);
-            TextBox textBox = new TextBox();
+            ColumnDefinition labelColumn = new ColumnDefinition();
+            ColumnDefinition valueColumn = new ColumnDefinition();
+            labelColumn.Width = new GridLength(1, GridUnitType.Star);
+            valueColumn.Width = new GridLength(2, GridUnitType.Star);
+            grid.ColumnDefinitions.Add(labelColumn);
+            grid.ColumnDefinitions.Add(valueColumn);
+            TextBox labelBox = new TextBox();
             // Thickness is a struct, so the margin is copied, changed and assigned back. Setting
-            // textBox.Margin.Left directly would not compile.
-            Thickness margin = textBox.Margin;
-            margin.Left = 10.0;
-            margin.Right = 1.0;
-            margin.Top = 0.0;
-            margin.Bottom = 0.0;
-            textBox.Margin = margin;
-            textBox.Background = new SolidColorBrush(Colors.Transparent);
-            textBox.Text = first;
-            textBox.BorderThickness = new Thickness(0);
-            textBox.TextAlignment = TextAlignment.Right;
-            textBox.TextWrapping = TextWrapping.Wrap;
-            TextBox textBox2 = new TextBox();
-            Thickness margin2 = textBox2.Margin;
-            margin2.Left = 1.0;
-            margin2.Right = 5.0;
-            margin2.Top = 0.0;
-            margin2.Bottom = 0.0;
-            textBox2.Margin = margin2;
-            textBox2.Background = new SolidColorBrush(Colors.Transparent);
-            textBox2.Text = second;
-            textBox2.BorderThickness = new Thickness(0);
-            textBox2.TextWrapping = TextWrapping.Wrap;
-            grid.Children.Add(textBox);
-            grid.Children.Add(textBox2);
-            Grid.SetColumn(textBox, 0);
-            Grid.SetColumn(textBox2, 1);
-            Grid.SetRow(textBox, 0);
-            Grid.SetRow(textBox2, 0);
+            // labelBox.Margin.Left directly would not compile.
+            Thickness labelMargin = labelBox.Margin;
+            labelMargin.Left = 10.0;
+            labelMargin.Right = 1.0;
+            labelMargin.Top = 0.0;
+            labelMargin.Bottom = 0.0;
+            labelBox.Margin = labelMargin;
+            labelBox.Background = new SolidColorBrush(Colors.Transparent);
+            labelBox.Text = first;
+            labelBox.BorderThickness = new Thickness(0);
+            labelBox.TextAlignment = TextAlignment.Right;
+            labelBox.TextWrapping = TextWrapping.Wrap;
+            TextBox valueBox = new TextBox();
+            Thickness valueMargin = valueBox.Margin;
+            valueMargin.Left = 1.0;
+            valueMargin.Right = 5.0;
+            valueMargin.Top = 0.0;
+            valueMargin.Bottom = 0.0;
+            valueBox.Margin = valueMargin;
+            valueBox.Background = new SolidColorBrush(Colors.Transparent);
+            valueBox.Text = second;
+            valueBox.BorderThickness = new Thickness(0);
+            valueBox.TextWrapping = TextWrapping.Wrap;
+            grid.Children.Add(labelBox);
+            grid.Children.Add(valueBox);
+            Grid.SetColumn(labelBox, 0);
+            Grid.SetColumn(valueBox, 1);
+            Grid.SetRow(labelBox, 0);
+            Grid.SetRow(valueBox, 0);
             return grid;
         }
 

@@ -46,7 +46,7 @@ namespace SolVe_Desktop
       SelectionsListBox.Items.Add(MainWindow.SelectedProcedure.Title);
       SelectionsListBox.Items.Add("");
       string outputFilename = String.Empty;
-      char[] charsToTrim = { '%', '|', '\\', '/', ':', '?', '<', '>', '*', '"' };
+      char[] invalidFileNameChars = { '%', '|', '\\', '/', ':', '?', '<', '>', '*', '"' };
 
       foreach (string line in MainWindow.SelectedProcedure.Selections())
       {
@@ -58,14 +58,14 @@ namespace SolVe_Desktop
       outputFilename = SelectionsListBox.Items.GetItemAt(2).ToString();
       // Each character that is not allowed in a file name becomes a dash, in the selection here
       // and in the title below, so "A:B/C" turns into "A-B-C" and "a:/b" into "a--b".
-      string[] items = outputFilename.Split(charsToTrim);
+      string[] items = outputFilename.Split(invalidFileNameChars);
       outputFilename =   string.Join("-",items);
       // Takes the first suffix from 1 to 499 whose file does not exist yet, for example
       // "Pkg_Title-first-selection-3.pdf". If all 499 exist, the loop ends holding the -499 name,
       // which already exists.
       for (int i = 1; i < 500; i++)
       {
-        string tempFilename = MainWindow.SelectedPackage.name + "_" + string.Join("-", (MainWindow.SelectedProcedure.Title ?? string.Empty).Split(charsToTrim)) + "-" + outputFilename
+        string tempFilename = MainWindow.SelectedPackage.name + "_" + string.Join("-", (MainWindow.SelectedProcedure.Title ?? string.Empty).Split(invalidFileNameChars)) + "-" + outputFilename
                               + "-" + i + OutputExtension();
 
         _outputFilePath = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
@@ -77,8 +77,7 @@ namespace SolVe_Desktop
       // exists.
       if (_outputFilePath.DirectoryName != null)
       {
-        DirectoryInfo dInfo = new DirectoryInfo(_outputFilePath.DirectoryName);
-        dInfo.Create();
+        new DirectoryInfo(_outputFilePath.DirectoryName).Create();
       }
 
       ProcedureGenerationProgressBar.Minimum = 0;
@@ -295,7 +294,7 @@ namespace SolVe_Desktop
 
       foreach (ContentKey contentKey in MainWindow.ActiveKeyChain.ContentSpecificKeys)
       {
-        FeedbackPacketTypes.SolVeDesktopProduct pk =
+        FeedbackPacketTypes.SolVeDesktopProduct product =
           new SolVeDesktopProduct
           {
             ProductName = contentKey.ContentType,
@@ -306,54 +305,54 @@ namespace SolVe_Desktop
 
         if (MainWindow.NewKeyChain != null && MainWindow.NewKeyChain.ContentSpecificKeys != null)
         {
-          foreach (ContentKey newConKey in MainWindow.NewKeyChain.ContentSpecificKeys)
+          foreach (ContentKey newKey in MainWindow.NewKeyChain.ContentSpecificKeys)
           {
-            if (newConKey.ContentType == pk.ProductName)
+            if (newKey.ContentType == product.ProductName)
             {
               // The flag turns false only when the new key chain holds the same content type with
               // a different key index. If several new keys match, the last one decides. A type
               // missing from the new chain stays true.
-              pk.UpToDate = newConKey.KeyIndex == pk.keyIndex;
+              product.UpToDate = newKey.KeyIndex == product.keyIndex;
             }
           }
         }
 
-        type1.UserInfo.InstalledProducts.Add(pk);
+        type1.UserInfo.InstalledProducts.Add(product);
       }
 
       return type1;
     }
 
-    private async Task QueueFeedbackForTransmissionAsync(FeedbackPacketTypes.SolVeFeedbackEnvelope sfe)
+    private async Task QueueFeedbackForTransmissionAsync(FeedbackPacketTypes.SolVeFeedbackEnvelope envelope)
     {
-      if (await MainWindow.secureConnection.SendFeedbackAsync(MainWindow.FeedbackEndpoint, sfe))
+      if (await MainWindow.secureConnection.SendFeedbackAsync(MainWindow.FeedbackEndpoint, envelope))
       {
         // successful transmission ends here
-        MainWindow.LogActivity($"Feedback sent. ({sfe.Message.Length / 1024} kB)");
+        MainWindow.LogActivity($"Feedback sent. ({envelope.Message.Length / 1024} kB)");
       }
       else
       {
         // send the transmission to the outbox for transmission when the connection is live
         MainWindow.LogActivity("Feedback unable to be sent.");
         // Unsent feedback is written to the outbox as "<MessageID>.sdu" so it can be sent later.
-        DumpToDisk(sfe);
+        DumpToDisk(envelope);
       }
     }
 
-    private void DumpToDisk(FeedbackPacketTypes.SolVeFeedbackEnvelope sfe)
+    private void DumpToDisk(FeedbackPacketTypes.SolVeFeedbackEnvelope envelope)
     {
       // dump the call to the outbox folder as an XML serialization
 
-      XmlSerializer serializer = new XmlSerializer(sfe.GetType());
+      XmlSerializer serializer = new XmlSerializer(envelope.GetType());
       // Serialization runs outside the try, so its errors are not caught here. Only a failed write
       // is logged and ignored.
       using (MemoryStream memory = new MemoryStream())
       {
-        serializer.Serialize(memory, sfe);
+        serializer.Serialize(memory, envelope);
 
         try
         {
-          File.WriteAllBytes(Path.Combine(MainWindow.OutBoxFolder.FullName, sfe.MessageID + ".sdu"), memory.ToArray());
+          File.WriteAllBytes(Path.Combine(MainWindow.OutBoxFolder.FullName, envelope.MessageID + ".sdu"), memory.ToArray());
           MainWindow.LogActivity("Feedback stored for future transmission.");
         }
         catch (Exception)
@@ -411,7 +410,7 @@ namespace SolVe_Desktop
 
     private void RevealSelectionsClick(object sender, RoutedEventArgs e)
     {
-      Selections sDialog = new Selections();
+      Selections selectionsWindow = new Selections();
 
       List<string> listOfFiles = new List<string> {MainWindow.SelectedProcedure.FinalDocList().Count + " modules"};
 
@@ -499,7 +498,7 @@ namespace SolVe_Desktop
         }
       }
 
-      sDialog.Display(listOfFiles);
+      selectionsWindow.Display(listOfFiles);
     }
 
     private void ButtonBase_OnClick(object sender, RoutedEventArgs e)
@@ -509,18 +508,18 @@ namespace SolVe_Desktop
 
     private void GoBack()
     {
-      NavigationService ns = NavigationService.GetNavigationService(this);
-      if (ns != null)
+      NavigationService navigationService = NavigationService.GetNavigationService(this);
+      if (navigationService != null)
       {
         if (!MainWindow.SelectedProcedure.SkipEngineIntegrationPage)
         {
           // Dropping the most recent back entry makes GoBack land one page further back, unless
           // this procedure skips the engine integration page.
-          ns.RemoveBackEntry();
+          navigationService.RemoveBackEntry();
         }
         // The output name is unlocked before leaving the page, just as it is after generation.
         Procedure.LockDownOutputFilename = false;
-        ns.GoBack();
+        navigationService.GoBack();
       }
     }
 

@@ -17,26 +17,26 @@ namespace SolVe_Desktop
         public HelpPlayer()
         {
             InitializeComponent();
-            IsPlaying(false);
+            SetButtonsEnabled(false);
         }
 
         /// <summary>
         /// The path is resolved against the executable's folder. Playback starts at once because
         /// the XAML caption starts as "Play".
         /// </summary>
-        public HelpPlayer(string PathToResource)
+        public HelpPlayer(string pathToResource)
         {
             InitializeComponent();
-            MediaPlayer.Source = new Uri(Path.Combine(MainWindow.EXEfolder.FullName, PathToResource));
+            MediaPlayer.Source = new Uri(Path.Combine(MainWindow.EXEfolder.FullName, pathToResource));
             HandlePlayButtonClick();
         }
 
-        private void IsPlaying(bool flag)
+        private void SetButtonsEnabled(bool enabled)
         {
-            btnPlay.IsEnabled=flag;
-            btnStop.IsEnabled = flag;
-            btnMoveBack.IsEnabled=flag;
-            btnMoveForward.IsEnabled=flag;
+            btnPlay.IsEnabled=enabled;
+            btnStop.IsEnabled = enabled;
+            btnMoveBack.IsEnabled=enabled;
+            btnMoveForward.IsEnabled=enabled;
         }
 
         private void btnPlay_Click(object sender, RoutedEventArgs e)
@@ -49,7 +49,7 @@ namespace SolVe_Desktop
         /// </summary>
         private void HandlePlayButtonClick()
         {
-            IsPlaying(true);
+            SetButtonsEnabled(true);
             if (btnPlay.Content.ToString() == "Play")
             {
                 MediaPlayer.Play();
@@ -67,7 +67,7 @@ namespace SolVe_Desktop
             // Pause is used here, so the position is kept, and only Play stays enabled.
             MediaPlayer.Pause();
             btnPlay.Content = "Play";
-            IsPlaying(false);
+            SetButtonsEnabled(false);
             btnPlay.IsEnabled = true;
         }
 

@@ -12,9 +12,9 @@ namespace SolVe_Desktop
         /// <summary>
         /// Replaces the label text; call it on this window's UI thread.
         /// </summary>
-        public void SetMessage(string s)
+        public void SetMessage(string message)
         {
-            LoadingMenu.Content = s;
+            LoadingMenu.Content = message;
         }
     }
 }

@@ -19,9 +19,9 @@ namespace SolVe_Desktop
 
         }
 
-        public MonitorProcess(string value)
+        public MonitorProcess(string processName)
         {
-            _name = value;
+            _name = processName;
         }
 
         /// <summary>

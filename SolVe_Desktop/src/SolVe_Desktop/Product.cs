@@ -12,12 +12,12 @@ namespace SolVe_Desktop
             
         }
 
-        public Product(string contentType, DateTime publishDate, int KeyIndex)
+        public Product(string contentType, DateTime publishDate, int keyIndex)
         {
             //Constructor that links Content Type to the releaseData.
             this.contentType = contentType;
             this.publishDate = publishDate;
-            this.keyIndex = KeyIndex;
+            this.keyIndex = keyIndex;
 
         }
 
@@ -45,12 +45,12 @@ namespace SolVe_Desktop
 
         internal void AddSecuredItems(List<List<string>> queryResult)
         {
-            foreach (List<string> p in queryResult)
+            foreach (List<string> row in queryResult)
             {
                 // Each row needs at least three entries: content type, a date string parsed with
                 // the current culture, and an integer index. Bad input throws part-way, and rows
                 // already added stay in the list.
-                Product product = new Product(p[0], Convert.ToDateTime(p[1]), Convert.ToInt32(p[2]));
+                Product product = new Product(row[0], Convert.ToDateTime(row[1]), Convert.ToInt32(row[2]));
                 Products.Add(product);
             }
         }
@@ -64,13 +64,13 @@ namespace SolVe_Desktop
             // Reads MainWindow.PM rather than this instance's Products. MainWindow.NewKeyChain
             // must be non-null.
             List<Product> returnedEntitlementList = new List<Product>();
-            List<string> IGNORECONTENTTYPE = new List<string>(){"CAL","KBCONTENT"}; //get rid of CAL and KBCONTENT
-            List<string> availableConentTypes = new List<string>();
+            List<string> ignoredContentTypes = new List<string>(){"CAL","KBCONTENT"}; //get rid of CAL and KBCONTENT
+            List<string> availableContentTypes = new List<string>();
 
             //this block collects all available content types
             foreach (ContentKey key in MainWindow.NewKeyChain.ContentSpecificKeys)
             {
-                availableConentTypes.Add(key.ContentType);
+                availableContentTypes.Add(key.ContentType);
             }
             
             //this block copies all of the products to return
@@ -78,7 +78,7 @@ namespace SolVe_Desktop
             {
                 // Duplicate products are all kept. The ignore list wins even when the keychain
                 // holds that content type.
-                if (!IGNORECONTENTTYPE.Contains(product.contentType) && availableConentTypes.Contains(product.contentType))
+                if (!ignoredContentTypes.Contains(product.contentType) && availableContentTypes.Contains(product.contentType))
                 {
                     returnedEntitlementList.Add(product);
                 }

@@ -15,16 +15,14 @@ namespace SolVe_Desktop
             // MainWindow.ActiveKeyChain must be set before this window is created.
             foreach (var note in MainWindow.ActiveKeyChain.CurrentReleaseNotes)
             {
-                var tempModel = new ReleaseNotesViewModel
+                ReleaseNotesList.Add(new ReleaseNotesViewModel
                 {
                     Title = note.Title,
                     Body = note.Body,
                     Date = note.PublicationDate.ToLocalTime().ToShortDateString(),
                     Datetime = note.PublicationDate,
-                    ExprireDateTime = note.ExpirationDate
-                };
-
-                ReleaseNotesList.Add(tempModel);
+                    ExpireDateTime = note.ExpirationDate
+                });
             }
 
             // Oldest first; the sorted sequence is read once, so later additions to

@@ -23,9 +23,9 @@ namespace SolVe_Desktop
             try
             {
                 var serializer = new XmlSerializer(typeof(UserPreferences));
-                var mem = new MemoryStream();
-                serializer.Serialize(mem, this);
-                File.WriteAllBytes(pathToConfig.FullName, mem.ToArray());
+                var buffer = new MemoryStream();
+                serializer.Serialize(buffer, this);
+                File.WriteAllBytes(pathToConfig.FullName, buffer.ToArray());
                 return true;
             }
             catch (Exception)
@@ -48,17 +48,16 @@ namespace SolVe_Desktop
                     var deserializer = new XmlSerializer(typeof(UserPreferences));
                     using (var textReader = new StreamReader(pathToConfig.FullName))
                     {
-                        Object obj = deserializer.Deserialize(textReader);
-                        return (UserPreferences)obj;
+                        return (UserPreferences)deserializer.Deserialize(textReader);
                     }
                 }
                 catch (Exception)
                 {
                     // A corrupt file is overwritten with defaults, losing earlier settings
                     // including HasAcceptedEULA.
-                    var newFile = new UserPreferences();
-                    newFile.WriteToDisk(pathToConfig);
-                    return newFile;
+                    var defaults = new UserPreferences();
+                    defaults.WriteToDisk(pathToConfig);
+                    return defaults;
                 }
 
             var userPreferences = new UserPreferences();

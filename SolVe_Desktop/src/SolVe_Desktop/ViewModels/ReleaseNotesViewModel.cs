@@ -11,6 +11,6 @@ namespace SolVe_Desktop.ViewModels
         public string Body { get; set; }
         public string Date { get; set; }
         public DateTime Datetime { get; set; }
-        public DateTime ExprireDateTime { get; set; }
+        public DateTime ExpireDateTime { get; set; }
     }
 }
