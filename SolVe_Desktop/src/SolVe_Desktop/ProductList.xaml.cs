@@ -50,13 +50,13 @@ namespace SolVe_Desktop
 
             // OrderByDescending on a bool puts true (consistent) before false. Clear and re-add
             // keep the same collection instance that the ListBox is bound to.
-            List<ProductIcon> availableToSortList = AvailableProducts.OrderByDescending(p => p.Consistent).ThenBy(p => p.Title).ToList();
+            List<ProductIcon> availableToSortList = AvailableProducts.OrderByDescending(icon => icon.Consistent).ThenBy(icon => icon.Title).ToList();
             
             AvailableProducts.Clear();
 
-            foreach (ProductIcon p in availableToSortList)
+            foreach (ProductIcon icon in availableToSortList)
             {
-                AvailableProducts.Add(p);
+                AvailableProducts.Add(icon);
             }
         }
 
@@ -68,13 +68,13 @@ namespace SolVe_Desktop
         {
 
             // Same ordering as SortAvailableProductsList, applied to the installed products.
-            List<ProductIcon> myProductsToSortList = MyProducts.OrderByDescending(p => p.Consistent).ThenBy(p => p.Title).ToList();
+            List<ProductIcon> myProductsToSortList = MyProducts.OrderByDescending(icon => icon.Consistent).ThenBy(icon => icon.Title).ToList();
 
             MyProducts.Clear();
 
-            foreach (ProductIcon p in myProductsToSortList)
+            foreach (ProductIcon icon in myProductsToSortList)
             {
-                MyProducts.Add(p);
+                MyProducts.Add(icon);
             }
         }
 
@@ -152,11 +152,11 @@ namespace SolVe_Desktop
             // Collects the names of packages whose UpToDate is false, whether set by
             // CheckForUpdatesToLocalPackages or left at its initial value.
             List<string> productsWithUpdatesAvailable = new List<string>();
-            foreach (Package lp in localPackages)
+            foreach (Package localPackage in localPackages)
             {
-                if (lp.UpToDate == false)
+                if (localPackage.UpToDate == false)
                 {
-                    productsWithUpdatesAvailable.Add(lp.name);
+                    productsWithUpdatesAvailable.Add(localPackage.name);
                 }
             }
             //returns that list of packages that we found that have updates available to help us decide if we should display a popup for all updates or not.
@@ -172,24 +172,24 @@ namespace SolVe_Desktop
         private static void CheckForUpdatesToLocalPackages(ref List<Package> localPackages)
         {
             //check to see if local packages.solve.xml have the same keyIndex as keychain
-            foreach (Package p in localPackages)
+            foreach (Package localPackage in localPackages)
             {
                 int localPackageKeyIndex = 0;
                 int generatorListKeyIndex = 0;
                 
-                foreach (ContentKey ck in MainWindow.ActiveKeyChain.ContentSpecificKeys)
+                foreach (ContentKey key in MainWindow.ActiveKeyChain.ContentSpecificKeys)
                 {
-                    if (ck.ContentType == p.name)
+                    if (key.ContentType == localPackage.name)
                     {
-                        localPackageKeyIndex = ck.KeyIndex;
+                        localPackageKeyIndex = key.KeyIndex;
                         break;
                     }
                 }
-                foreach (Product productListFromServer in MainWindow.PM.Products)
+                foreach (Product serverProduct in MainWindow.PM.Products)
                 {
-                    if (productListFromServer.contentType == p.name)
+                    if (serverProduct.contentType == localPackage.name)
                     {
-                        generatorListKeyIndex = productListFromServer.keyIndex;
+                        generatorListKeyIndex = serverProduct.keyIndex;
                         break;
                     }
                 }
@@ -197,11 +197,11 @@ namespace SolVe_Desktop
                 // package as needing an update.
                 if (localPackageKeyIndex == generatorListKeyIndex)
                 {
-                    p.UpToDate = true; //means key chain.keyindex == products.solve.xml.keyindex
+                    localPackage.UpToDate = true; //means key chain.keyindex == products.solve.xml.keyindex
                 }
                 else
                 {
-                    p.UpToDate = false; //means content is different from products.solve.xml
+                    localPackage.UpToDate = false; //means content is different from products.solve.xml
                 }
             }
         }
@@ -218,20 +218,20 @@ namespace SolVe_Desktop
                     // MyProductListBoxSelectionChanged is skipped for these products. Nothing on
                     // this page sets it back to false.
                     MainWindow.AlreadyPromptedToUpdate = true; //global variable
-                    foreach (string p in productsWithUpdatesAvailable)
+                    foreach (string productName in productsWithUpdatesAvailable)
                     {
                         // The outdated products are installed ones, listed under My Products. The
                         // break is required because removing from MyProducts inside its own
                         // foreach would throw when enumeration continues.
-                        foreach (ProductIcon pi in MyProducts)
+                        foreach (ProductIcon icon in MyProducts)
                         {
-                            if (pi.Title == p)
+                            if (icon.Title == productName)
                             {
-                                MyProducts.Remove(pi);
+                                MyProducts.Remove(icon);
                                 break;
                             }
                         }
-                        DownloadUpdatedContent(p);
+                        DownloadUpdatedContent(productName);
                     }
                 }
                 
@@ -405,12 +405,12 @@ namespace SolVe_Desktop
         /// <param name="localPackages">List of all packages installed locally in SolVe_Content directory</param>
         private void DisplayAvailablePackages(List<Package> localPackages)
         {
-            foreach (Product p in MainWindow.PM.InstallableProducts())
+            foreach (Product product in MainWindow.PM.InstallableProducts())
             {
                 var productAlreadyExists = false;
                 foreach (Package existingPackage in localPackages)
                 {
-                    if (existingPackage.name == p.contentType)
+                    if (existingPackage.name == product.contentType)
                     {
                         productAlreadyExists = true;
                         break;
@@ -418,13 +418,13 @@ namespace SolVe_Desktop
                 }
                 // A ".updating" marker hides the product here, as it also keeps the package out of
                 // LoadPackages.
-                var productBeingUpdated = File.Exists(Path.Combine(MainWindow.Manifests.FullName, p.contentType + ".updating"));
+                var productBeingUpdated = File.Exists(Path.Combine(MainWindow.Manifests.FullName, product.contentType + ".updating"));
                 var whiteSmoke = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0E0E0E"));
                 var marinerBlue = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#00468B"));
                 var descriptionText = string.Empty;
                 // A content folder can exist without a loaded package, for instance when no key
                 // matched or decryption failed; such products are offered as updates.
-                if (new DirectoryInfo(Path.Combine(MainWindow.SolVeContentFolder.FullName, p.contentType + ".solve")).Exists)
+                if (new DirectoryInfo(Path.Combine(MainWindow.SolVeContentFolder.FullName, product.contentType + ".solve")).Exists)
                 {
                     descriptionText = Environment.NewLine + "Content already exists for this generator.  Click to update.";
                     marinerBlue = new SolidColorBrush(Colors.Red);
@@ -436,7 +436,7 @@ namespace SolVe_Desktop
 
                 if (!productAlreadyExists && !productBeingUpdated)
                 {
-                    AvailableProducts.Add(new ProductIcon(p.contentType, whiteSmoke, marinerBlue, descriptionText));
+                    AvailableProducts.Add(new ProductIcon(product.contentType, whiteSmoke, marinerBlue, descriptionText));
                     OtherProductsLabel.Visibility = Visibility.Visible;
                     AvailableProductListBox.Visibility = Visibility.Visible;
                     SortAvailableProductsList();
@@ -472,32 +472,32 @@ namespace SolVe_Desktop
             }
 
             //grabbing all the generator names that exist currently in the master list from the server.
-            foreach (Product p in MainWindow.PM.Products)
+            foreach (Product product in MainWindow.PM.Products)
             {
-                productInventoryNames.Add(p.contentType);
+                productInventoryNames.Add(product.contentType);
             }
             //find the difference of the two lists. For us that will be names that the customer has that the master list says they shouldn't have.
             var extraneous = extantGeneratorNames.Except(productInventoryNames).ToArray();
-            foreach (string p in extraneous)
+            foreach (string productName in extraneous)
             {
                 // Each name gets its own try, so one failed deletion is reported and the remaining
                 // names are still processed.
                 try
                 {
-                    if (File.Exists(Path.Combine(MainWindow.SolVeContentFolder.FullName, p + ".SOLVE.XML.s")))
+                    if (File.Exists(Path.Combine(MainWindow.SolVeContentFolder.FullName, productName + ".SOLVE.XML.s")))
                     {
                         //Delete the solve.xml.s of the extraneous generator
-                        File.Delete(Path.Combine(MainWindow.SolVeContentFolder.FullName, p + ".SOLVE.XML.s"));
+                        File.Delete(Path.Combine(MainWindow.SolVeContentFolder.FullName, productName + ".SOLVE.XML.s"));
                     }
-                    if (Directory.Exists(Path.Combine(MainWindow.SolVeContentFolder.FullName, p + ".solve")))
+                    if (Directory.Exists(Path.Combine(MainWindow.SolVeContentFolder.FullName, productName + ".solve")))
                     {
                         //Delete the solve content folder for the extraneous generator
-                        Directory.Delete(Path.Combine(MainWindow.SolVeContentFolder.FullName, p + ".solve"), true);
+                        Directory.Delete(Path.Combine(MainWindow.SolVeContentFolder.FullName, productName + ".solve"), true);
                     }
-                    if (File.Exists(Path.Combine(MainWindow.Manifests.FullName, p + ".manifest")))
+                    if (File.Exists(Path.Combine(MainWindow.Manifests.FullName, productName + ".manifest")))
                     {
                         //Delete the manifest for the extraneous generator
-                        File.Delete(Path.Combine(MainWindow.Manifests.FullName, p + ".manifest"));
+                        File.Delete(Path.Combine(MainWindow.Manifests.FullName, productName + ".manifest"));
                     }
                 }
                 catch (Exception ex)
