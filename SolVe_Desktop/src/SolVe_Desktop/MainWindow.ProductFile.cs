@@ -244,9 +244,9 @@ namespace SolVe_Desktop
                 //Download the blob to the temp folder; it is decompressed to the content folder below
                 try
                 {
-                    var satUploader = new SecureWebDownload(new Uri(sourceUrl), tempfile, MainWindow.TempFolder, 2, null,
+                    var download = new SecureWebDownload(new Uri(sourceUrl), tempfile, MainWindow.TempFolder, 2, null,
                         MainWindow.secureConnection, size);
-                    if (!await satUploader.DownloadInOneChunk()) continue;
+                    if (!await download.DownloadInOneChunk()) continue;
                 }
                 catch (Exception)
                 {

@@ -1012,28 +1012,28 @@ namespace SolVe_Desktop
                 {
                     {
                         LogActivity("Checking for PII, missing content, and proper security settings");
-                        var ContentCheckTask = new Task(() => { devTools.ContentCheck(SelectedPackage); });
-                        ContentCheckTask.Start();
-                        var ReportContentCheckStatusTask = new Task(() =>
+                        var contentCheckTask = new Task(() => { devTools.ContentCheck(SelectedPackage); });
+                        contentCheckTask.Start();
+                        var reportContentCheckStatusTask = new Task(() =>
                         {
                             // Polls every 5 s on a pool thread. IsCompleted is also true for a
                             // faulted check, so a crash in ContentCheck is reported from whatever
                             // HasErrors holds.
-                            while (!ContentCheckTask.IsCompleted)
+                            while (!contentCheckTask.IsCompleted)
                             {
                                 Task.Delay(5000).Wait();
                             }
 
-                            if (ContentCheckTask.IsCompleted && devTools.HasErrors == false)
+                            if (contentCheckTask.IsCompleted && devTools.HasErrors == false)
                             {
                                 LogActivity("Content check complete - no problems found");
                             }
-                            else if (ContentCheckTask.IsCompleted)
+                            else if (contentCheckTask.IsCompleted)
                             {
                                 LogActivity("Content check complete - problems found");
                             }
                         });
-                        ReportContentCheckStatusTask.Start();
+                        reportContentCheckStatusTask.Start();
                     }
                 }
             }
@@ -1743,17 +1743,17 @@ namespace SolVe_Desktop
         private async Task DownloadContent()
         {
             LogActivity(@"Pre-caching content. This may take a few moments.");
-            var OperationsWeNeedToWaitFor = new List<Task>();
+            var manifestDownloads = new List<Task>();
             foreach (var key in NewKeyChain.ContentSpecificKeys.Where(csk =>
                 csk.ContentType != @"CAL")) //don't download a manifest for CAL
-                OperationsWeNeedToWaitFor.Add(Task.Run(async () => await DownloadManifestFileAsync(key)));
+                manifestDownloads.Add(Task.Run(async () => await DownloadManifestFileAsync(key)));
 
             //await all of the downloads before completing
             await Task.Run(() =>
             {
                 try
                 {
-                    Task.WaitAll(OperationsWeNeedToWaitFor.ToArray()); //this synchronously waits for all tasks to complete
+                    Task.WaitAll(manifestDownloads.ToArray()); //this synchronously waits for all tasks to complete
                 }
                 catch (AggregateException)
                 {
@@ -2680,25 +2680,25 @@ namespace SolVe_Desktop
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 LogActivity("Checking for PII, missing content, and proper security settings");
-                var ContentCheckTask = new Task(() => { devTools.ContentCheck(SelectedPackage); });
-                ContentCheckTask.Start();
-                var ReportContentCheckStatusTask = new Task(() =>
+                var contentCheckTask = new Task(() => { devTools.ContentCheck(SelectedPackage); });
+                contentCheckTask.Start();
+                var reportContentCheckStatusTask = new Task(() =>
                 {
-                    while (!ContentCheckTask.IsCompleted)
+                    while (!contentCheckTask.IsCompleted)
                     {
                         Task.Delay(5000).Wait();
                     }
 
-                    if (ContentCheckTask.IsCompleted && devTools.HasErrors == false)
+                    if (contentCheckTask.IsCompleted && devTools.HasErrors == false)
                     {
                         LogActivity("Content check complete - no problems found");
                     }
-                    else if (ContentCheckTask.IsCompleted)
+                    else if (contentCheckTask.IsCompleted)
                     {
                         LogActivity("Content check complete - problems found");
                     }
                 });
-                ReportContentCheckStatusTask.Start();
+                reportContentCheckStatusTask.Start();
             }));
         }
 
