@@ -113,7 +113,7 @@ namespace SolVeML
             }
             try
             {
-                var xprocess = Process.Start(new ProcessStartInfo(URL) { UseShellExecute = true });
+                Process.Start(new ProcessStartInfo(URL) { UseShellExecute = true });
             }
             catch (Exception ex)
             {

@@ -218,28 +218,28 @@ namespace SolVeML
 		{
 
 			List<List<string>> selections = new List<List<string>>();
-			foreach (Panel TestPanel in DisplayedPanels)
+			foreach (Panel displayedPanel in DisplayedPanels)
 			{//we want selections made on panels currently "displayed"
-				if (TestPanel.SelectedRadio != null)
+				if (displayedPanel.SelectedRadio != null)
 				{
 					// This removes the literal two characters backslash and n from the label, not
 					// real line breaks.
-					selections.Add(new List<string>() { "Panel: " + TestPanel.Label.Replace(@"\n", ""), "Selected radio button: " + TestPanel.SelectedRadio.Content?.ToString() });
+					selections.Add(new List<string>() { "Panel: " + displayedPanel.Label.Replace(@"\n", ""), "Selected radio button: " + displayedPanel.SelectedRadio.Content?.ToString() });
 				}
-				if (TestPanel.SelectedCheckboxes != null)
+				if (displayedPanel.SelectedCheckboxes != null)
 				{
-					foreach (Checkbox box in TestPanel.SelectedCheckboxes)
+					foreach (Checkbox box in displayedPanel.SelectedCheckboxes)
 					{
-						selections.Add(new List<string>() { "Panel: " + TestPanel.Label.Replace(@"\n", ""), "Selected checkbox: " + box.Content?.ToString() });
+						selections.Add(new List<string>() { "Panel: " + displayedPanel.Label.Replace(@"\n", ""), "Selected checkbox: " + box.Content?.ToString() });
 					}
 				}
-				if (TestPanel.questions != null) //don't care if the question got hidden
+				if (displayedPanel.questions != null) //don't care if the question got hidden
 				{
-					foreach (Question q in TestPanel.questions)
+					foreach (Question q in displayedPanel.questions)
 					{
 						if (q.Active)
 						{
-							selections.Add(new List<string>() { "Panel: " + TestPanel.Label.Replace(@"\n", ""), "Question: " + q.QuestionText, "Answer: " + q.AnswerText });
+							selections.Add(new List<string>() { "Panel: " + displayedPanel.Label.Replace(@"\n", ""), "Question: " + q.QuestionText, "Answer: " + q.AnswerText });
 						}
 					}
 				}
@@ -249,26 +249,26 @@ namespace SolVeML
 		public List<string> Selections()
 		{
 			List<string> selections = new List<string>();
-			foreach (Panel testPanel in DisplayedPanels)
+			foreach (Panel displayedPanel in DisplayedPanels)
 			{//we want selections made on panels currently "displayed"
-				if (testPanel.SelectedRadio != null)
+				if (displayedPanel.SelectedRadio != null)
 				{
-					selections.Add(testPanel.Label.Replace(@"\n", "") + ": " + testPanel.SelectedRadio.Content?.ToString());
+					selections.Add(displayedPanel.Label.Replace(@"\n", "") + ": " + displayedPanel.SelectedRadio.Content?.ToString());
 				}
-				if (testPanel.SelectedCheckboxes != null)
+				if (displayedPanel.SelectedCheckboxes != null)
 				{
-					foreach (Checkbox box in testPanel.SelectedCheckboxes)
+					foreach (Checkbox box in displayedPanel.SelectedCheckboxes)
 					{
-						selections.Add(testPanel.Label.Replace(@"\n", "") + ": " + box.Content?.ToString());
+						selections.Add(displayedPanel.Label.Replace(@"\n", "") + ": " + box.Content?.ToString());
 					}
 				}
-				if (testPanel.questions != null) //don't care if the question got hidden
+				if (displayedPanel.questions != null) //don't care if the question got hidden
 				{
-					foreach (Question q in testPanel.questions)
+					foreach (Question q in displayedPanel.questions)
 					{
 						if (q.Active)
 						{
-							selections.Add(testPanel.Label.Replace(@"\n", "") + ": " + q.QuestionText + " " + q.AnswerText);
+							selections.Add(displayedPanel.Label.Replace(@"\n", "") + ": " + q.QuestionText + " " + q.AnswerText);
 						}
 					}
 				}
@@ -869,19 +869,19 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
-							if (test.Count > 0)
+							List<object> matches = FindSelectableObject(oneOrRequirement);
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -901,12 +901,12 @@ namespace SolVeML
 						// through hadrequirements.
 						selectedbyrule = false;
 
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -916,9 +916,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -963,19 +963,19 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
-							if (test.Count > 0)
+							List<object> matches = FindSelectableObject(oneOrRequirement);
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -995,12 +995,12 @@ namespace SolVeML
 					{
 						selectedbyrule = false;
 
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1010,9 +1010,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1056,20 +1056,20 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
+							List<object> matches = FindSelectableObject(oneOrRequirement);
 
-							if (test.Count > 0)
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -1086,12 +1086,12 @@ namespace SolVeML
 					else
 					{
 						selectedbyrule = false;
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1101,9 +1101,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1154,19 +1154,19 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
-							if (test.Count > 0)
+							List<object> matches = FindSelectableObject(oneOrRequirement);
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -1184,12 +1184,12 @@ namespace SolVeML
 					{
 						selectedbyrule = false;
 
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1199,9 +1199,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1246,19 +1246,19 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
-							if (test.Count > 0)
+							List<object> matches = FindSelectableObject(oneOrRequirement);
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -1276,12 +1276,12 @@ namespace SolVeML
 					{
 						selectedbyrule = false;
 
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1291,9 +1291,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1342,19 +1342,19 @@ namespace SolVeML
 						bool foundsomethingselected = false;
 						foreach (string oneOrRequirement in new List<string>(Regex.Split(oneRequirement, "\\|\\|")))
 						{
-							List<object> test = FindSelectableObject(oneOrRequirement);
-							if (test.Count > 0)
+							List<object> matches = FindSelectableObject(oneOrRequirement);
+							if (matches.Count > 0)
 							{
-								if (test[0] is Radio)
+								if (matches[0] is Radio)
 								{
-									if (((Radio)test[0]).IsChecked == true)
+									if (((Radio)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
 								}
-								else if (test[0] is Checkbox)
+								else if (matches[0] is Checkbox)
 								{
-									if (((Checkbox)test[0]).IsChecked == true)
+									if (((Checkbox)matches[0]).IsChecked == true)
 									{
 										foundsomethingselected = true;
 									}
@@ -1372,12 +1372,12 @@ namespace SolVeML
 					{
 						selectedbyrule = false;
 
-						List<object> test = FindSelectableObject(oneRequirement);
-						if (test.Count > 0)
+						List<object> matches = FindSelectableObject(oneRequirement);
+						if (matches.Count > 0)
 						{
-							if (test[0] is Radio)
+							if (matches[0] is Radio)
 							{
-								if (((Radio)test[0]).IsChecked == true)
+								if (((Radio)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1387,9 +1387,9 @@ namespace SolVeML
 									hadrequirements = false;
 								}
 							}
-							else if (test[0] is Checkbox)
+							else if (matches[0] is Checkbox)
 							{
-								if (((Checkbox)test[0]).IsChecked == true)
+								if (((Checkbox)matches[0]).IsChecked == true)
 								{
 									selectedbyrule = true;
 								}
@@ -1759,15 +1759,14 @@ namespace SolVeML
 			toc.XmlResolver = null;
 			toc.Load(Path.Combine(dirName, fileName));
 
-			XmlNodeList mychildren = toc.GetElementsByTagName("childTopics");
-			for (int k = 0; k < mychildren.Count; k++)
+			XmlNodeList childTopics = toc.GetElementsByTagName("childTopics");
+			for (int k = 0; k < childTopics.Count; k++)
 			{
 				// This flattens nested topics by turning each open tag into a self-closing one.
 				// For example, "<topic id=\"1\">" becomes "<topic id=\"1\"/>", while "<x/>" first
 				// becomes "<x//>" and is then restored. The result must still be well-formed, or
 				// setting InnerXml throws.
-				string x = mychildren[k].InnerXml.Replace("<childTopics>", "").Replace("</childTopics>", "").Replace("</topic>", "").Replace(">", "/>").Replace("//>", "/>");
-				mychildren[k].InnerXml = x;
+				childTopics[k].InnerXml = childTopics[k].InnerXml.Replace("<childTopics>", "").Replace("</childTopics>", "").Replace("</topic>", "").Replace(">", "/>").Replace("//>", "/>");
 			}
 			toc.Save(Path.Combine(dirName, fileName));
 		}

@@ -382,12 +382,12 @@ namespace SolVeML
 
             var retStr = "";
 
-            var attStr = " ";
-            foreach (XmlAttribute attrib in xmlElement.Attributes)
+            var attributes = " ";
+            foreach (XmlAttribute attribute in xmlElement.Attributes)
             {
-                attStr = attStr + attrib.Name + "=\"" + System.Net.WebUtility.HtmlEncode(attrib.Value) + "\" ";
+                attributes = attributes + attribute.Name + "=\"" + System.Net.WebUtility.HtmlEncode(attribute.Value) + "\" ";
             }
-            var openTag = "<" + xmlElement.Name + attStr + ">";
+            var openTag = "<" + xmlElement.Name + attributes + ">";
             var closeTag = "</" + xmlElement.Name + ">";
 
 
@@ -761,8 +761,8 @@ namespace SolVeML
         // of the 16:9 video that is loaded
         private void Wb_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            System.Windows.Controls.WebBrowser wb = (System.Windows.Controls.WebBrowser)sender;
-            wb.Height = wb.ActualWidth / 1.8;
+            System.Windows.Controls.WebBrowser browser = (System.Windows.Controls.WebBrowser)sender;
+            browser.Height = browser.ActualWidth / 1.8;
         }
 
         #endregion layout

@@ -244,21 +244,21 @@ namespace SolVeML
         {
             // Each of these lookups returns the last match and throws when nothing matches,
             // because Count - 1 is then -1.
-            var pns = panels.FindAll(pan => pan.treenode == node);
-            return pns[pns.Count - 1];
+            var matches = panels.FindAll(pan => pan.treenode == node);
+            return matches[matches.Count - 1];
         }
 
         public Document GetDocByShortName(string docShortName, bool returnLastMatch)
         {
             // returnLastMatch is not read; the last match is always returned.
-            var dcs = docs.FindAll(doc => doc.file.Name == docShortName);
-            return dcs[dcs.Count - 1];
+            var matches = docs.FindAll(doc => doc.file.Name == docShortName);
+            return matches[matches.Count - 1];
         }
 
         public Document GetDocByTreenode(TreeNode node)
         {
-            var dcts = docs.FindAll(doc => doc.treenode == node);
-            return dcts[dcts.Count - 1];
+            var matches = docs.FindAll(doc => doc.treenode == node);
+            return matches[matches.Count - 1];
         }
 
         protected void Link_Clicked(object sender, LinkClickedEventArgs e)
@@ -850,19 +850,19 @@ namespace SolVeML
             {
                 button_Next_dis();
 
-                string kbids2 = null;
+                string abortKbIds = null;
                 string abortmsg = "There are known issues with this activity: " + Environment.NewLine + Environment.NewLine;
                 abortmsg += ParentProcedure.GetRuleActionMessages(allCurrentAbortRules) + Environment.NewLine;
                 // KB ids are concatenated with no separator and the combined string becomes the
                 // search query when non-empty.
                 foreach (string ruleid in allCurrentAbortRules)
-                    kbids2 += ParentProcedure.GetRuleActionMessageKBID(ruleid);
+                    abortKbIds += ParentProcedure.GetRuleActionMessageKBID(ruleid);
 
-                if (!string.IsNullOrEmpty(kbids2))
+                if (!string.IsNullOrEmpty(abortKbIds))
                 {
-                    abortmsg += "You will not be able to proceed further down this path in the generator.  Click OK to view KB " + kbids2 + " for more information.";
+                    abortmsg += "You will not be able to proceed further down this path in the generator.  Click OK to view KB " + abortKbIds + " for more information.";
                     MessageBox.Show(abortmsg, "Torritix Technologies SolVe Desktop", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-                    OpenSupportDotRenrilioDotComBrowserAbort(kbids2);
+                    OpenSupportDotRenrilioDotComBrowserAbort(abortKbIds);
                 }
                 else
                 {
