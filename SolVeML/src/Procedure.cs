@@ -287,12 +287,12 @@ namespace SolVeML
 		}
 		public ActivityWizardPage GetFormByID(string ID)
 		{
-			ActivityWizardPage ThisForm = Forms.Find(form => form.id == ID);
-			if (ThisForm == null)
+			ActivityWizardPage foundForm = Forms.Find(form => form.id == ID);
+			if (foundForm == null)
 			{
 				Log.Write("Unable to find form with ID " + ID);
 			}
-			return ThisForm;
+			return foundForm;
 		}
 
 		#region //Calculated functions
@@ -1812,12 +1812,12 @@ namespace SolVeML
 		private void InsertAdviceCarrierModuleWithKBURLs(object KBSolutionsDocBookmark, object KBSolutionsHeader, string KBSolutionURLPrefix, Aspose.Words.Document WordDoc)
 		{
 			string id = null; string description = null; string body = null;
-			List<string> AdviceRuleIds = AdviceRules(MatchedRules());
+			List<string> adviceRuleIds = AdviceRules(MatchedRules());
 
 
 			// Only the first RuleAction of each advice rule is rendered, because every branch
 			// below ends with break.
-			foreach (var thisRuleId in AdviceRuleIds)
+			foreach (var thisRuleId in adviceRuleIds)
 			{
 				foreach (var desktopRule in AllDesktopRules)
 				{
@@ -2547,7 +2547,7 @@ namespace SolVeML
 
 		public List<string> KBIDs(List<DesktopRule> MatchedCCARules)
 		{
-			List<string> CCAKBArticles = new List<string>();
+			List<string> ccaKbArticles = new List<string>();
 			foreach (DesktopRule rule in MatchedCCARules)
 			{
 				foreach (object actiontype in rule.Actions)
@@ -2560,17 +2560,17 @@ namespace SolVeML
 						RuleAction thisruleaction = (RuleAction)actiontype;
 						if (!string.IsNullOrEmpty(thisruleaction.KBsolutionId))
 						{
-							CCAKBArticles.Add(thisruleaction.KBsolutionId);
+							ccaKbArticles.Add(thisruleaction.KBsolutionId);
 						}
 					}
 				}
 			}
-			return new List<string>(new HashSet<string>(CCAKBArticles));
+			return new List<string>(new HashSet<string>(ccaKbArticles));
 		}
 
 		public List<string> CCARules(List<DesktopRule> TriggeredDesktopRules)
 		{
-			List<string> CCARuleIDs = new List<string>();
+			List<string> ccaRuleIds = new List<string>();
 			foreach (DesktopRule rule in TriggeredDesktopRules)
 			{
 				foreach (object actiontype in rule.Actions)
@@ -2583,12 +2583,12 @@ namespace SolVeML
 						RuleAction thisruleaction = (RuleAction)actiontype;
 						if (thisruleaction.Type == "openCCA")
 						{//Hey - this rule is an cca rule - We want our custom app to produce a "PreActivity" module cca when it sees this.
-							CCARuleIDs.Add(rule.ruleID);
+							ccaRuleIds.Add(rule.ruleID);
 						}
 					}
 				}
 			}
-			return new List<string>(new HashSet<string>(CCARuleIDs));
+			return new List<string>(new HashSet<string>(ccaRuleIds));
 		}
 
 		/// <summary>

@@ -329,11 +329,11 @@ namespace SolVeML
                     rawHTML = ApplyStyleSheet(d.InnerText);
                     break;
                 case PanelType.inlinemarkdown:
-                    List<string> Sp = new List<string> { "\r\n" };
+                    List<string> lineSeparators = new List<string> { "\r\n" };
                     // The CDATA markers are stripped, and the text is split on CRLF with empty
                     // entries removed. Each line is then trimmed, so blank lines and leading
                     // indentation do not survive.
-                    string[] markdownSplit = htmlNode.FirstNode.Text.Replace("<![CDATA[", "").Replace("]]>", "").Split(Sp.ToArray(), StringSplitOptions.RemoveEmptyEntries);
+                    string[] markdownSplit = htmlNode.FirstNode.Text.Replace("<![CDATA[", "").Replace("]]>", "").Split(lineSeparators.ToArray(), StringSplitOptions.RemoveEmptyEntries);
                     for (int i = 0; i < markdownSplit.Length; i++)
                     {
                         markdownSplit[i] = markdownSplit[i].Trim();

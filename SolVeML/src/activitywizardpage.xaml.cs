@@ -501,7 +501,7 @@ namespace SolVeML
             // whole page.
             FontSize = 14;
             panel.Render();
-            var PanelBorder = new Border
+            var panelBorder = new Border
             {
                 BorderThickness = new Thickness(2),
                 BorderBrush =
@@ -511,8 +511,8 @@ namespace SolVeML
             };
             if (panel.required)
             {
-                PanelBorder.BorderBrush = new SolidColorBrush(Colors.Black);
-                PanelBorder.BorderThickness = new Thickness(4);
+                panelBorder.BorderBrush = new SolidColorBrush(Colors.Black);
+                panelBorder.BorderThickness = new Thickness(4);
             }
 
             if (panel.Filename != null)
@@ -521,8 +521,8 @@ namespace SolVeML
                 // file name gets its own scroll viewer.
                 if (panel.Filename.EndsWith(".mht") || panel.Filename.EndsWith(".htm") || panel.Filename.EndsWith(".html"))
                 {
-                    PanelBorder.Child = panel;
-                    SecondLevelControlWrapPanel.Children.Add(PanelBorder);
+                    panelBorder.Child = panel;
+                    SecondLevelControlWrapPanel.Children.Add(panelBorder);
                     return;
                 }
             }
@@ -533,9 +533,9 @@ namespace SolVeML
                 {
                     Content = panel,
                 };
-                PanelBorder.Child = sv;
+                panelBorder.Child = sv;
 
-                SecondLevelControlWrapPanel.Children.Add(PanelBorder);
+                SecondLevelControlWrapPanel.Children.Add(panelBorder);
                 return;
             }
             // A panel with no children is never added to the page.
@@ -574,9 +574,9 @@ namespace SolVeML
                         Content = panel,
                     };
                     sv.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-                    PanelBorder.Child = sv;
+                    panelBorder.Child = sv;
 
-                    SecondLevelControlWrapPanel.Children.Add(PanelBorder);
+                    SecondLevelControlWrapPanel.Children.Add(panelBorder);
                 }
                 return;
             }
