@@ -37,7 +37,7 @@ namespace SolVe_Product_Package
         /// <summary>
         /// class constructor (obtaining PackageDefinition)
         /// </summary>
-        public Package(FileInfo f, int ActivePartition)
+        public Package(FileInfo packageFile, int ActivePartition)
         {  
             name = "undefined";
             logoFileName = "undefined";
@@ -45,7 +45,7 @@ namespace SolVe_Product_Package
             version = "undefined";
             _publishDate = System.DateTime.Now;
             _activePartition = ActivePartition;
-            packageFolder = f.FullName.Substring(0, f.FullName.Length - 4);
+            packageFolder = packageFile.FullName.Substring(0, packageFile.FullName.Length - 4);
             logicFolder = new DirectoryInfo(Path.Combine(packageFolder, "logic"));
             moduleFolder = new DirectoryInfo(Path.Combine(packageFolder, "modules"));
             UpToDate = true;
@@ -54,7 +54,7 @@ namespace SolVe_Product_Package
             {
                 // Only elements with known names are used; any other element is read past without
                 // effect.
-                using (XmlReader xmlReader = XmlReader.Create(f.OpenText(), new XmlReaderSettings { CloseInput = true }))
+                using (XmlReader xmlReader = XmlReader.Create(packageFile.OpenText(), new XmlReaderSettings { CloseInput = true }))
                 {
                     xmlReader.MoveToContent();
                     // The Read* calls below already leave the reader on the next node, so the
@@ -136,15 +136,15 @@ namespace SolVe_Product_Package
         /// the package folder drops the last six of the full path. Both are overwritten if the
         /// content sets ProductName.
         /// </summary>
-        public Package(FileInfo f, int ActivePartition, string encryptionKey)
+        public Package(FileInfo packageFile, int ActivePartition, string encryptionKey)
         {
-            name = f.Name.Substring(0, f.Name.Length - 12);
+            name = packageFile.Name.Substring(0, packageFile.Name.Length - 12);
             logoFileName = "undefined";
             consistent = false;
             version = "undefined";
             _publishDate = System.DateTime.Now;
             _activePartition = ActivePartition;
-            packageFolder = f.FullName.Substring(0, f.FullName.Length - 6);
+            packageFolder = packageFile.FullName.Substring(0, packageFile.FullName.Length - 6);
             logicFolder = new DirectoryInfo(Path.Combine(packageFolder, "logic"));
             moduleFolder = new DirectoryInfo(Path.Combine(packageFolder, "modules"));
             UpToDate = true;
@@ -154,7 +154,7 @@ namespace SolVe_Product_Package
 
                 // The key string is converted to bytes and the file is decrypted before parsing; a
                 // wrong key or bad content surfaces as an exception caught below.
-                using (XmlReader xmlReader = XmlReader.Create(ValvaRen.Encryption.ReadEncryptedFile(f.FullName, ValvaRen.Encryption.StringToBinArray(encryptionKey))))
+                using (XmlReader xmlReader = XmlReader.Create(ValvaRen.Encryption.ReadEncryptedFile(packageFile.FullName, ValvaRen.Encryption.StringToBinArray(encryptionKey))))
                 {
                     xmlReader.MoveToContent();
                     while (!xmlReader.EOF)
